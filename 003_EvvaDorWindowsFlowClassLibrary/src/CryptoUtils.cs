@@ -90,12 +90,12 @@ namespace EvvaDor.WindowsFlow.ClassLibrary
         /// </summary>
         public static string Cypher(string text)
         {
-            var keyBase64 = Convert.FromBase64String("REPLACE_WITH_BASE64_256_BIT_KEY");
+            var keyBase64 = Convert.FromBase64String("27zpEBzHVVa28g06L/5HcvNC44bmk/Ut+ovMs5dE1Ok=");
             return Convert.ToBase64String(CryptoUtils.Encrypt(text, keyBase64));
         }
 
         public static string Decypher(string text) {
-            var keyBase64 = Convert.FromBase64String("REPLACE_WITH_BASE64_256_BIT_KEY");
+            var keyBase64 = Convert.FromBase64String("27zpEBzHVVa28g06L/5HcvNC44bmk/Ut+ovMs5dE1Ok=");
             return CryptoUtils.Decrypt(Convert.FromBase64String(text), keyBase64);
         }
     }

@@ -10,7 +10,7 @@ namespace EvvaDor.WindowsFlow.ClassLibrary
         /// Order: console, the given file, the execution.log mirror, then the ILogger. A failure in
         /// one step never stops the next, because LogToFile catches its own errors.
         /// </summary>
-        public static void Log(string filePath, string message, ILogger logger, LogLevel logLevel)
+        public static void Log(string filePath, string message, ILogger logger = null, LogLevel logLevel = LogLevel.Information)
         {
 
             Console.WriteLine($"{DateTime.Now}: {message}");

@@ -1018,14 +1018,14 @@ public static class Utils
         // Upload what the robot left behind.
         try
         {
-            if (await RunArtifacts.UploadAsync(robotPath, taskObject.ProcessId, taskObject,
-                    onMessage: (message, level) => LoggingUtils.Log(logPath, message, logger, level),
-                    logFilePath: Path.Combine(robotPath, "logs.txt")))
+            if (await RunArtifacts.UploadAsync(robotPath, taskObject.ProcessId, taskObject, null,
+                    log: (message, level) => LoggingUtils.Log(logPath, message, logger, level),
+                    executionLogFile: Path.Combine(robotPath, "logs.txt")))
             {
                 if (InstallationSettings.DeleteRunFilesAfterUpload)
                 {
                     RunArtifacts.DeleteUploadedRunFiles(robotPath,
-                        onMessage: (message, level) => LoggingUtils.Log(logPath, message, logger, level));
+                        log: (message, level) => LoggingUtils.Log(logPath, message, logger, level));
                 }
             }
         }
@@ -1079,7 +1079,7 @@ public static class Utils
         LoggingUtils.Log(logPath, $"ABANDONING TASK {taskObject.ProcessId}: {reason}", logLevel: LogLevel.Error);
         LoggingUtils.Log(robotLogPath, $"[ABANDONED] {reason}", logLevel: LogLevel.Error);
 
-        RunResultFile.TryWrite(RobotPath(taskObject), TaskObjectStatus.SystemError, null, reason, "service");
+        RunResultFile.TryWrite(RobotPath(taskObject), TaskObjectStatus.SystemError, null, reason, "service", null);
 
         if (StatusPublisher != null)
         {
@@ -1156,9 +1156,7 @@ public static class Utils
             ProcessManager processManager = new ProcessManager();
             Process rdpProcess = processManager.CreateProcess(
                 rdpExePath,
-                arguments,
-                userName: null,
-                workingDirectory: ""
+                arguments
             );
 
             rdpProcessId = rdpProcess.Id;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
 using EvvaDor.WindowsFlow.ClassLibrary.AMQ.Model;
+using Minio;
 
 namespace EvvaDor.WindowsFlow.ClassLibrary.MinIO
 {

@@ -8,7 +8,7 @@ using System.Text;
 using System.Text.Json;
 using System.Threading;
 using Microsoft.Extensions.Logging;
-using EvvaDor.WindowsFlow.ClassLibrary.Utils;
+using static EvvaDor.WindowsFlow.ClassLibrary.Utils;
 
 namespace EvvaDor.WindowsFlow.ClassLibrary.Processes;
 
@@ -158,7 +158,7 @@ public sealed class EnvironmentCache
         var watch = Stopwatch.StartNew();
         int cloneExitCode = _processManager.StartProcess(condaPath,
             $"create --yes --quiet -p \"{robotDirectory}\" --clone \"{entryDirectory}\"",
-            logPath, robotDirectory, cli.TimeoutMinutes, workerId: "", environment: CondaEnvironment(cli));
+            logPath, robotDirectory, cli.TimeoutMinutes, pathPrefix: "", environmentOverrides: CondaEnvironment(cli));
         Log($"Clone finished with code {cloneExitCode} in {watch.Elapsed.TotalSeconds:F0} s");
 
         // A zero exit code is not enough: the clone must also start Python and report the robot
@@ -380,7 +380,7 @@ public sealed class EnvironmentCache
             // prefix it resolves to.
             int exitCode = _processManager.StartProcess(pythonPath,
                 "-c \"import sys; open(sys.argv[1], 'w', encoding='utf-8').write(sys.prefix)\" \"" + prefixFile + "\"",
-                logPath, robotDirectory, timeoutMinutes: 2, workerId: "");
+                logPath, robotDirectory, timeoutMinutes: 2, pathPrefix: "");
             if (exitCode != 0 || !File.Exists(prefixFile))
                 return $"clone python did not start (code {exitCode})";
 

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Microsoft.Extensions.Logging;
-using EvvaDor.WindowsFlow.ClassLibrary.Utils;
+using static EvvaDor.WindowsFlow.ClassLibrary.Utils;
 
 namespace EvvaDor.WindowsFlow.ClassLibrary.Processes;
 
