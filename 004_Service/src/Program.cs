@@ -43,7 +43,7 @@ internal class Program
                         // CliWrap throws on a non-zero sc exit code, so a failed create skips the
                         // start.
                         var createServiceCmd = await Cli.Wrap("sc")
-                            .WithArguments(new[] { "create", "EvvaDor WindowsFlow Service", $"binPath={filePath}", "start=auto" })
+                            .WithArguments(new[] { "create", "EvvaDor WindowsFlow Service", "binPath=", filePath, "start=", "auto" })
                             .ExecuteAsync();
 
                         var startServiceCmd = await Cli.Wrap("sc")

@@ -242,11 +242,11 @@ namespace EvvaDor.WindowsFlow.Service
                     if (!result)
                     {
                         ClassLibrary.LoggingUtils.Log(logFilePath, "[RECONNECT] RabbitMQ connection lost. Attempting to reconnect...", _logger, LogLevel.Warning);
-                        // isReconnect: true tells RabbitMqObject that a connection has existed
+                        // reestablish: true tells RabbitMqObject that a connection has existed
                         // before. The settings captured at startup are reused, so broker address
                         // and credentials saved after startup take effect only after a service
                         // restart.
-                        result = await _rabbitMQ.CreateConnection(isReconnect: true);
+                        result = await _rabbitMQ.CreateConnection(reestablish: true);
                         
                         if (result)
                         {
