@@ -196,7 +196,7 @@ class Program
         LoadInitialProcessProgressOrCreateNew();
 
         // Guard 1: Check if already started - only prevent if already Processing
-        if (processProgress.OverallStatus.State == EvvaDorTaskState.Processing)
+        if (processProgress.OverallStatus.State == EvvaDorTaskState.Started)
         {
             LoggingUtils.Log(robotPath + "\\EvvaDor_RobotRunnerLog.txt",
                 "Task " + processId + " already started.", null, LogLevel.Warning);
@@ -253,7 +253,7 @@ class Program
         // Update status and save to JSON immediately
         UpdateEvvaDorTaskStatus(
             processProgress.OverallStatus,
-            EvvaDorTaskState.Processing, 0);
+            EvvaDorTaskState.Started, 0);
         Log("[STEP 1] Status updated successfully. Status file: " + statusFile);
 
         taskObjectForStatus = null;
@@ -432,7 +432,7 @@ class Program
 
         // Cleanup and upload artifacts
         Log("[STEP 7] Starting cleanup and artifact upload");
-        await MarkStageAsync(ProcessStage.Uploading, "uploading output, logs and session recording");
+        await MarkStageAsync(ProcessStage.UploadingArtifacts, "uploading output, logs and session recording");
         await UploadArtifacts();
         Log("[STEP 7] Cleanup and artifact upload completed");
 
@@ -440,7 +440,7 @@ class Program
         if (!installationSettings.DebugDisableFreeRDP)
         {
             LoggingUtils.Log(robotPath + "\\EvvaDor_RobotRunnerLog.txt", "Logging user out.");
-            await MarkStageAsync(ProcessStage.LoggingOut, "logging out of the RDP session");
+            await MarkStageAsync(ProcessStage.Cleanup, "logging out of the RDP session");
             Log("[STEP 8] Logging user out from RDP session");
             if (Utils.LogoutUser()) Log("[STEP 8] Logoff requested successfully");
             else Log("[STEP 8] LOGOFF FAILED - the session stays open and blocks the next task. See EvvaDor_UtilsLog.txt for the Win32 error.", LogLevel.Error);
@@ -561,17 +561,17 @@ class Program
             // Only NotStarted actually runs the CLI. The phase is marked Processing and saved
             // before the CLI starts, so a crash mid-phase leaves that state behind in the status
             // file.
-            if (processProgress.EvvaDorInitStatus.State == EvvaDorTaskState.NotStarted)
+            if (processProgress.EvvaDorInitStatus.State == EvvaDorTaskState.None)
             {
                 Log("[PHASE 1] Executing: evvador-cli.exe init", LogLevel.Information);
-                await MarkStageAsync(ProcessStage.Initializing, "evvador-cli init (Python runtime)");
+                await MarkStageAsync(ProcessStage.PreparingRuntime, "evvador-cli init (Python runtime)");
 
                 // Update status to in progress and log
                 UpdateEvvaDorTaskStatus(
                     processProgress.EvvaDorInitStatus,
-                    EvvaDorTaskState.Processing, 0);
+                    EvvaDorTaskState.Started, 0);
 
-                returnCode = evvaDorCliManager.WithTimeoutSeconds(FallbackSecondsFor(ProcessStage.Initializing))
+                returnCode = evvaDorCliManager.WithTimeoutSeconds(FallbackSecondsFor(ProcessStage.PreparingRuntime))
                                .WithInit()
                                .RunEvvaDorInCMD(robotPath + "\\EvvaDor_InitLog.txt");
 
@@ -619,7 +619,7 @@ class Program
                 return processProgress.EvvaDorEnvStatus.ReturnCode;
             }
 
-            if (processProgress.EvvaDorEnvStatus.State == EvvaDorTaskState.NotStarted)
+            if (processProgress.EvvaDorEnvStatus.State == EvvaDorTaskState.None)
             {
                 var evvadorYamlPath = Path.Combine(robotPath, "evvador.yaml");
                 var condaYamlPath = Path.Combine(robotPath, "conda.yaml");
@@ -630,17 +630,17 @@ class Program
                 Log("[PHASE 2] Executing: evvador-cli.exe env --path " + robotPath, LogLevel.Information);
                 Log("[PHASE 2] NOTE: This may take several minutes to download and install packages...", LogLevel.Information);
                 Log("[PHASE 2] Real-time progress will be logged to: EvvaDor_EnvLog.txt", LogLevel.Information);
-                await MarkStageAsync(ProcessStage.Environment, "evvador-cli env (installing robot dependencies)");
+                await MarkStageAsync(ProcessStage.EnvSetup, "evvador-cli env (installing robot dependencies)");
 
                 // Update status to in progress and log
                 UpdateEvvaDorTaskStatus(
                     processProgress.EvvaDorEnvStatus,
-                    EvvaDorTaskState.Processing, 0);
+                    EvvaDorTaskState.Started, 0);
 
                 var envStartTime = DateTime.Now;
                 Log($"[PHASE 2] Environment setup started at: {envStartTime:HH:mm:ss}", LogLevel.Information);
 
-                evvaDorCliManager.WithTimeoutSeconds(FallbackSecondsFor(ProcessStage.Environment));
+                evvaDorCliManager.WithTimeoutSeconds(FallbackSecondsFor(ProcessStage.EnvSetup));
 
                 // Try the environment cache first when it is enabled
                 EnvironmentCacheResult? cacheResult = null;
@@ -674,7 +674,7 @@ class Program
                 // Any other outcome, such as not used, falls back to the CLI.
                 returnCode = cacheResult?.Outcome switch
                 {
-                    EnvironmentCacheOutcome.Hit => 0,
+                    EnvironmentCacheOutcome.Used => 0,
                     EnvironmentCacheOutcome.Failed => cacheResult!.ReturnCode,
                     _ => evvaDorCliManager.WithEnvFromDirectory(robotPath)
                                .RunEvvaDorInCMD(robotPath + "\\EvvaDor_EnvLog.txt")
@@ -722,19 +722,19 @@ class Program
                 return processProgress.EvvaDorRunStatus.ReturnCode;
             }
 
-            if (processProgress.EvvaDorRunStatus.State == EvvaDorTaskState.NotStarted)
+            if (processProgress.EvvaDorRunStatus.State == EvvaDorTaskState.None)
             {
                 Log($"[PHASE 3] Executing: evvador-cli.exe run --path {robotPath} --process-id {processId}", LogLevel.Information);
                 Log("[PHASE 3] This will execute the robot code downloaded from object storage", LogLevel.Information);
 
-                await MarkStageAsync(ProcessStage.Running, "evvador-cli run");
+                await MarkStageAsync(ProcessStage.RobotRunning, "evvador-cli run");
 
                 string? recordingWarning = ScreenRecording.Start(robotPath);
                 // The recording result is logged unless the task object explicitly disables
                 // session recording.
                 if (taskObjectForStatus?.Credentials?.Rdp?.RecordSession != false) Log($"[PHASE 3] Screen recording: {recordingWarning}", LogLevel.Information);
 
-                UpdateEvvaDorTaskStatus(processProgress.EvvaDorRunStatus, EvvaDorTaskState.Processing, 0);
+                UpdateEvvaDorTaskStatus(processProgress.EvvaDorRunStatus, EvvaDorTaskState.Started, 0);
                 // A cached environment prepared in the Env phase is shared with the run
                 var sharedEnv = File.Exists(EnvPrefixPath()) ? File.ReadAllLines(EnvPrefixPath()) : Array.Empty<string>();
                 var envPrefix = sharedEnv.Length > 0 ? sharedEnv[0].Trim() : string.Empty;
@@ -747,7 +747,7 @@ class Program
                     evvaDorCliManager.ExtraEnvironment["PIP_REQUIRE_VIRTUALENV"] = "true";
                     evvaDorCliManager.ExtraEnvironment["PYTHONDONTWRITEBYTECODE"] = "1";
                 }
-                returnCode = evvaDorCliManager.WithTimeoutSeconds(FallbackSecondsFor(ProcessStage.Running))
+                returnCode = evvaDorCliManager.WithTimeoutSeconds(FallbackSecondsFor(ProcessStage.RobotRunning))
                                              .WithRun(robotPath, processId, envPrefix)
                                              .RunEvvaDorInCMD(robotPath + "\\EvvaDor_RunLog.txt");
 
@@ -797,7 +797,7 @@ class Program
             taskObjectResult.ProcessEndTime = DateTimeOffset.Now.ToUnixTimeMilliseconds();
             if (finalState == EvvaDorTaskState.Completed)
             {
-                taskObjectResult.Status = TaskObjectStatus.Completed;
+                taskObjectResult.Status = TaskObjectStatus.Success;
                 return;
             }
 
@@ -810,7 +810,7 @@ class Program
             if (Array.Exists(codes, code => code == -1001))
             {
                 var timedOutStage = FirstTimedOutStage();
-                taskObjectResult.Status = TaskObjectStatus.TimedOut;
+                taskObjectResult.Status = TaskObjectStatus.Timeout;
                 taskObjectResult.Stage = timedOutStage;
                 taskObjectResult.Description = description ?? TimeoutDescription(timedOutStage);
                 return;
@@ -827,7 +827,7 @@ class Program
                 taskObjectResult.Description = description;
                 return;
             }
-            taskObjectResult.Status = TaskObjectStatus.TaskFinishedWithError;
+            taskObjectResult.Status = TaskObjectStatus.Failed;
         }
 
         // Checks init, then env, then run, so the earliest phase holding -1001 is reported.
@@ -835,9 +835,9 @@ class Program
         // hold -1001 in a single pass.
         ProcessStage? FirstTimedOutStage()
         {
-            if (processProgress.EvvaDorInitStatus?.ReturnCode == -1001) return ProcessStage.Initializing;
-            if (processProgress.EvvaDorEnvStatus?.ReturnCode == -1001) return ProcessStage.Environment;
-            if (processProgress.EvvaDorRunStatus?.ReturnCode == -1001) return ProcessStage.Running;
+            if (processProgress.EvvaDorInitStatus?.ReturnCode == -1001) return ProcessStage.PreparingRuntime;
+            if (processProgress.EvvaDorEnvStatus?.ReturnCode == -1001) return ProcessStage.EnvSetup;
+            if (processProgress.EvvaDorRunStatus?.ReturnCode == -1001) return ProcessStage.RobotRunning;
             return null;
         }
 

@@ -344,7 +344,7 @@ namespace EvvaDor.WindowsFlow.ClassLibrary.MinIO
 
             try
             {
-                destinationPath = destinationPath.Substring(artifactsBucketName.Length + 1);
+                destinationPath = destinationPath.Substring(artifactsBucketName.Length + 2);
 
                 var beArgs = new Minio.DataModel.Args.BucketExistsArgs()
                     .WithBucket(artifactsBucketName);
