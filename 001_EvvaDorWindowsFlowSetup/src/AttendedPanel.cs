@@ -1,7 +1,5 @@
 using System.Diagnostics;
 using System.Text.Json;
-using EvvaDor.WindowsFlow.ClassLibrary.Http;
-using EvvaDor.WindowsFlow.Integration;
 
 namespace EvvaDor.WindowsFlow.Setup;
 

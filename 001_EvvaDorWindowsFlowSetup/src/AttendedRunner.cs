@@ -192,7 +192,7 @@ public sealed class AttendedRunner
         var prefix = prepared?.EnvironmentPrefix ?? string.Empty;
         if (prepared is { Outcome: EnvironmentCacheOutcome.Failed })
             return Failed(AttendedPhase.Env, prepared.ReturnCode, "evvador-cli env");
-        if (prepared is { Outcome: EnvironmentCacheOutcome.Prepared })
+        if (prepared is { Outcome: EnvironmentCacheOutcome.Used })
         {
             // A cache copy into the work directory (no shared prefix) makes the local environment
             // current, so the hash is recorded; a shared prefix leaves the local directory
@@ -272,7 +272,7 @@ public sealed class AttendedRunner
                 {
                     EnvironmentCacheStage.Building =>
                         "Brak środowiska w cache - budowanie (env), pierwszy raz może potrwać kilka minut...",
-                    EnvironmentCacheStage.WaitingForSharedBuild =>
+                    EnvironmentCacheStage.WaitingForOtherBuild =>
                         "To samo środowisko buduje inna automatyzacja - czekam na nie...",
                     _ => "Kopiowanie środowiska z cache do folderu automatyzacji..."
                 }));
@@ -286,7 +286,7 @@ public sealed class AttendedRunner
         // Every cache decision is written to the env log, at Error level only for Failed.
         LoggingUtils.Log(environmentLog,
             $"[ENV CACHE] {result.Outcome} ({result.Reason}{(result.Key is null ? "" : ", key " + result.Key)})",
-            level: result.Outcome == EnvironmentCacheOutcome.Failed ? LogLevel.Error : LogLevel.Information);
+            logLevel: result.Outcome == EnvironmentCacheOutcome.Failed ? LogLevel.Error : LogLevel.Information);
         return result;
     }
 

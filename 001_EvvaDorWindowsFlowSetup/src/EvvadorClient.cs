@@ -236,7 +236,7 @@ public sealed class EvvadorClient
             using (connection)
             {
                 var stream = connection.GetStream();
-                using (var reader = new StreamReader(stream, Encoding.ASCII, leaveOpen: true))
+                using (var reader = new StreamReader(stream, Encoding.ASCII, false, 1024, leaveOpen: true))
                 {
                     // Linia żądania, np. "GET /?code=..&state=.. HTTP/1.1".
                     var requestLine = (await reader.ReadLineAsync(timeout.Token) ?? "").Split(' ');
@@ -441,11 +441,11 @@ public sealed class EvvadorClient
 
                 var version = scenario["scenarioVersion"] as JsonObject;
                 robots.Add(new EvvadorRobot(
-                    scenarioCodeId: Str(code, "id"),
-                    scenarioId: Str(scenario, "id"),
-                    name: Str(code, "name") is { Length: > 0 } n ? n : Str(scenario, "name"),
-                    version: Str(version, "version") is { Length: > 0 } v ? v : $"{Str(version, "major")}.{Str(version, "minor")}".Trim('.'),
-                    status: Str(version, "status")));
+                    ScenarioCodeId: Str(code, "id"),
+                    ScenarioId: Str(scenario, "id"),
+                    Name: Str(code, "name") is { Length: > 0 } n ? n : Str(scenario, "name"),
+                    Version: Str(version, "version") is { Length: > 0 } v ? v : $"{Str(version, "major")}.{Str(version, "minor")}".Trim('.'),
+                    Status: Str(version, "status")));
             }
 
             page++;
@@ -556,7 +556,7 @@ public sealed class EvvadorClient
                 // memory first.
                 Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(targetPath))!);
                 // File.Create overwrites an existing file at targetPath.
-                await using var target = File.Create(targetPath);
+                using var target = File.Create(targetPath);
                 await response.Content.CopyToAsync(target, cancellation);
                 return true;
             },

@@ -102,8 +102,8 @@ public sealed class EvvadorLoginDialog : Form
         _tokenMode.Checked = client.Mode == EvvadorLoginMode.ApiToken;
         // The advanced fields start open when the auth URL, API URL or realm differs from the
         // built-in cloud defaults.
-        advanced.Checked = client.AuthUrl != "https://auth.cloud.example/" || client.ApiUrl != "https://api.cloud.example/"
-            || client.Realm != "evvador";
+        advanced.Checked = client.AuthUrl != EvvadorClient.DefaultAuthUrl || client.ApiUrl != EvvadorClient.DefaultApiUrl
+            || client.Realm != EvvadorClient.DefaultRealm;
         // Needed even when advanced stays unchecked. No CheckedChanged fires then, and the address
         // rows would otherwise stay visible.
         ApplyAdvanced();

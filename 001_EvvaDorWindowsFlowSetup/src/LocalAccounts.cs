@@ -78,8 +78,8 @@ public static class LocalAccounts
                     sid,
                     user.Enabled ?? false,
                     user.PasswordNeverExpires,
-                    RemoteDesktopUsers: remoteDesktopUsers.Contains(sid),
-                    Administrator: administrators.Contains(sid)));
+                    InRemoteDesktopUsers: remoteDesktopUsers.Contains(sid),
+                    IsAdministrator: administrators.Contains(sid)));
             }
         }
 
@@ -204,9 +204,9 @@ public static class LocalAccounts
         }
 
         return new LocalAccount(login, sid.Value, enabled, passwordNeverExpires,
-            RemoteDesktopUsers: domainGroups.Overlaps(remoteDesktopUsers),
-            Administrator: domainGroups.Overlaps(administrators),
-            IsDomain: true, DomainIssue: issue);
+            InRemoteDesktopUsers: domainGroups.Overlaps(remoteDesktopUsers),
+            IsAdministrator: domainGroups.Overlaps(administrators),
+            IsDomain: true, Note: issue);
     }
 
     /// <summary>

@@ -160,7 +160,7 @@ sealed class PagesControl : TabControl
         {
             // Returning without calling base.WndProc leaves the rectangle in lParam unchanged, in
             // both directions of the message.
-            m.Result = 1;
+            m.Result = (IntPtr)1;
             return;
         }
         base.WndProc(ref m);

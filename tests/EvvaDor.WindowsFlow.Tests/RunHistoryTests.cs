@@ -31,6 +31,11 @@ public class RunHistoryTests
         Assert.Equal("robot1", runs["1"].RobotAccount);
         Assert.Equal((RunOutcome.SystemError, "wfreerdp.exe is missing"), (runs["2"].Outcome, runs["2"].Description));
         Assert.Equal(RunOutcome.Interrupted, runs["3"].Outcome);
+
+        var zip = Path.Combine(destination, "logs-3.zip");
+        RunHistory.ExportLogs(runs["3"], zip);
+        using var archive = System.IO.Compression.ZipFile.OpenRead(zip);
+        Assert.Contains(archive.Entries, e => e.Name == "logs.txt");
     }
 
     [Fact]
