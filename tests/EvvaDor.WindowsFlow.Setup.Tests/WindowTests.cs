@@ -44,7 +44,7 @@ public class WindowTests
         form.Show();
         Setup.Until(() => form.CurrentPage == 1, 5, "the history page");
 
-        var grid = Setup.All<DataGridView>(form).Single();
+        var grid = Setup.Field<DataGridView>(form, "_runs");
         Assert.Equal(2, grid.Rows.Count);
         var rows = grid.Rows.Cast<DataGridViewRow>().ToDictionary(r => (string)r.Cells["Process"].Value);
         Assert.Equal(RunOutcome.Success, rows["ok1"].Cells["Outcome"].Value);
@@ -54,6 +54,22 @@ public class WindowTests
         rows["late2"].Selected = true;
         var files = Setup.All<ExecutionFilesPanel>(form).Single();
         Assert.Equal("exec-2", Setup.Field<RunRecord>(files, "_record").ExecutionId);
+    }
+
+    [Fact]
+    public void The_first_run_opens_on_the_inspection_and_every_page_opens()
+    {
+        using var form = new MainForm(Setup.InstallFolder("{}"), true, null);
+        form.Show();
+        var pages = Setup.All<TabControl>(form).First();
+        Assert.Equal("Inspekcja", pages.SelectedTab.Text);
+
+        foreach (var title in new[] { "Uruchom automatyzację", "Historia uruchomień", "Inspekcja", "Broker", "Konta robotów", "Java / EBS" })
+        {
+            form.ShowPage(title);
+            Application.DoEvents();
+            Assert.Equal(title, pages.SelectedTab.Text);
+        }
     }
 
     [Fact]
