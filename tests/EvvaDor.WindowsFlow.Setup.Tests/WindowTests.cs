@@ -27,6 +27,8 @@ public class WindowTests
         using var form = new MainForm(Setup.InstallFolder("{}"), false, 0);
         form.Show();
         var panel = Setup.All<AttendedPanel>(form).Single();
+        // The page remembers the last source chosen; this run is from a folder.
+        Setup.Field<RadioButton>(panel, "_fromFolder").Checked = true;
         Setup.Field<ComboBox>(panel, "_folder").Text = Setup.RobotFolder();
 
         Setup.Field<Button>(panel, "_run").PerformClick();

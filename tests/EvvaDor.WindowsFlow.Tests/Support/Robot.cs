@@ -19,8 +19,16 @@ internal sealed class Robot
     public string Path { get; }
     public string QueuedCopy { get; }
 
+    /// <summary>The platform's artifacts bucket, there before any run uploads into it.</summary>
+    private static readonly Lazy<bool> ArtifactsBucket = new(() =>
+    {
+        using var http = new HttpClient();
+        return http.PutAsync(ObjectStorage + "/artifacts", null).Result.IsSuccessStatusCode;
+    });
+
     public Robot(Agent agent, string entrypoint = "print('robot ok')", Action<JsonObject>? task = null)
     {
+        _ = ArtifactsBucket.Value;
         Path = Directory.CreateDirectory(System.IO.Path.Combine(agent.Destination, "roboty", Account, "robot_" + ProcessId)).FullName;
         var message = JsonNode.Parse(TaskMessageTests.Message(ProcessId))!.AsObject();
         message["execution_id"] = ExecutionId;
