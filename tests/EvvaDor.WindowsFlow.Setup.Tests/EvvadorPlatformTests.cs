@@ -1,3 +1,4 @@
+using System.Net.Http;
 using EvvaDor.WindowsFlow.ClassLibrary;
 
 namespace EvvaDor.WindowsFlow.Setup.Tests;
@@ -25,14 +26,15 @@ public class EvvadorPlatformTests : IClassFixture<Platform>, IDisposable
     /// xdg-open, so the client falls back, as on Windows without a default browser, to the
     /// browsers registered under StartMenuInternet: there the stand-in is the browser.
     /// </summary>
-    private void SignInThroughBrowser()
+    private void SignInThroughBrowser(Platform? platform = null)
     {
+        platform ??= _platform;
         const string Key = @"SOFTWARE\Clients\StartMenuInternet\EvvadorStandIn";
         using (var command = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(Key + @"\shell\open\command"))
             command.SetValue(null, Path.Combine(Setup.RepoRoot, "stubs", "xdg-open"));
         try
         {
-            Wait(() => _client.SignInWithBrowserAsync(_platform.AuthUrl, _platform.ApiUrl, Platform.Realm, CancellationToken.None));
+            Wait(() => _client.SignInWithBrowserAsync(platform.AuthUrl, platform.ApiUrl, Platform.Realm, CancellationToken.None));
         }
         finally
         {
@@ -123,14 +125,22 @@ public class EvvadorPlatformTests : IClassFixture<Platform>, IDisposable
     }
 
     [Fact]
-    public void A_token_the_platform_forgot_is_replaced_while_a_forgotten_refresh_token_ends_the_session()
+    public void An_expired_access_token_is_replaced_while_a_refresh_token_used_elsewhere_ends_the_session()
     {
-        SignInWithToken();
-        _platform.Start();
+        // The platform's tokens last 2 s; the client keeps one for at least 10 s.
+        using var platform = new Platform(tokenSeconds: 2);
+        Wait(() => _client.SignInWithApiTokenAsync(platform.AuthUrl, platform.ApiUrl, Platform.Realm, Platform.ClientId, Platform.Secret));
+        Thread.Sleep(3000);
         Assert.Single(Wait(_client.GetProjectsAsync));
 
-        SignInThroughBrowser();
-        _platform.Start();
+        SignInThroughBrowser(platform);
+        // Another process refreshes with the stored token and keeps the rotated one to itself.
+        var stored = Setup.Field<string>(_client, "_credential");
+        using (var http = new HttpClient())
+            Assert.True(http.PostAsync(platform.AuthUrl + "realms/evvador/protocol/openid-connect/token", new FormUrlEncodedContent(new Dictionary<string, string>
+                { ["grant_type"] = "refresh_token", ["client_id"] = "evvador-login", ["refresh_token"] = stored })).Result.IsSuccessStatusCode);
+        Thread.Sleep(3000);
+
         var expired = Assert.Throws<EvvadorException>(() => Wait(_client.GetProjectsAsync));
         Assert.Equal("Sesja evvador wygasła. Zaloguj się ponownie.", expired.Message);
         Assert.False(_client.IsSignedIn);

@@ -18,13 +18,16 @@ public sealed class Platform : IDisposable
     public const string Realm = "evvador";
     public const string ExecutionId = "exec-1";
 
-    private Process _server;
+    private readonly Process _server;
     public string Data { get; } = Setup.TempFolder();
     public int Port { get; }
     public string AuthUrl => $"http://127.0.0.1:{Port}/auth/";
     public string ApiUrl => $"http://127.0.0.1:{Port}/api/";
 
-    public Platform()
+    public Platform() : this(300) { }
+
+    /// <param name="tokenSeconds">How long the access tokens it issues stay valid.</param>
+    internal Platform(int tokenSeconds)
     {
         Write("projects.json", """{ "projects": [ { "id": "p1", "name": "Faktury" } ] }""");
         var codes = Enumerable.Range(0, 120).Select(i => $$"""{ "id": "web{{i}}", "name": "Web {{i}}", "targetAgentType": "WEB", "automationMode": "SCRIPT" }""").ToList();
@@ -47,16 +50,8 @@ public sealed class Platform : IDisposable
         listener.Start();
         Port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
-        Start();
-    }
-
-    /// <summary>Starts the server (again): a restart forgets every token it issued.</summary>
-    public void Start()
-    {
-        _server?.Kill();
-        _server?.WaitForExit();
         _server = Process.Start(new ProcessStartInfo("python3",
-            $"\"{Path.Combine(Setup.RepoRoot, "stubs", "evvador-platform")}\" --port {Port} --data \"{Data}\" --client-id {ClientId} --client-secret {Secret} --user {User}")
+            $"\"{Path.Combine(Setup.RepoRoot, "stubs", "evvador-platform")}\" --port {Port} --data \"{Data}\" --client-id {ClientId} --client-secret {Secret} --user {User} --token-seconds {tokenSeconds}")
         { UseShellExecute = false })!;
         Setup.Until(() =>
         {

@@ -59,6 +59,7 @@ public class RunnerTests
         var starter = agent.Start(UserProcessRunner, "/tmp/robot", "42", "600", "800");
 
         Assert.True(starter.WaitForExit(30_000));
+        starter.WaitForExit(); // and for its output
         Assert.NotEqual(0, starter.ExitCode);
         Assert.Contains("System.ArgumentException: Login missing", agent.Log(UserProcessRunner + ".out"));
     }
