@@ -45,11 +45,12 @@ public class RunnerTests
             Assert.NotNull(await platform.Receive(status, report, 30));
         Eventually.True(() => !File.Exists(robot.QueuedCopy) && !File.Exists(Utils.RunnerLockPath(robot.Path)), 30, () => "the run was not cleaned up");
         var prefix = $"{robot.ExecutionId}/{robot.ProcessId}/output/";
-        Assert.Subset(robot.Artifacts().ToHashSet(), new HashSet<string>
+        var required = new[]
         {
             prefix + "result.txt", prefix + "logs/logs.txt", prefix + "logs/EvvaDor_UserProcessRunnerLog.txt",
             prefix + "video/Robot_" + robot.ProcessId + ".avi",
-        });
+        };
+        Assert.Empty(required.Except(robot.Artifacts()));
     }
 
     [Fact]
