@@ -4,7 +4,6 @@
 using System.Diagnostics;
 using System.IO.Compression;
 using System.Security.Cryptography;
-using System.Text;
 
 internal static class Net48Polyfills
 {
@@ -83,24 +82,7 @@ internal static class Net48Polyfills
 
         public bool EndsWith(char value) => text.Length > 0 && text[text.Length - 1] == value;
 
-        public bool Contains(char value) => text.IndexOf(value) >= 0;
-
-        public bool Contains(string value, StringComparison comparison) => text.IndexOf(value, comparison) >= 0;
-
         public string[] Split(string separator) => text.Split(new[] { separator }, StringSplitOptions.None);
-
-        public string Replace(string oldValue, string newValue, StringComparison comparison)
-        {
-            var result = new StringBuilder();
-            var start = 0;
-            int at;
-            while ((at = text.IndexOf(oldValue, start, comparison)) >= 0)
-            {
-                result.Append(text, start, at - start).Append(newValue);
-                start = at + oldValue.Length;
-            }
-            return result.Append(text, start, text.Length - start).ToString();
-        }
     }
 
     extension(string)
