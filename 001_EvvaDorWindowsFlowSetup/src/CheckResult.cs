@@ -111,10 +111,10 @@ public static class Inspection
                 {
                     ExtraLabel = "Zatrzymaj",
                     ExtraConfirm = "Zatrzymać usługę agenta? Do ponownego uruchomienia nie będzie pobierać zadań.",
-                    Extra = () => Control(service => service.Stop()),
+                    Extra = () => ControlService(service => service.Stop()),
                 }
                 : new CheckResult("Usługa", ServiceName, CheckState.Warning, "Stan: " + service.Status, "Uruchom",
-                    () => Control(service => service.Start()));
+                    () => ControlService(service => service.Start()));
         }
         catch (Exception exception) when (exception is InvalidOperationException or System.ComponentModel.Win32Exception or PlatformNotSupportedException or NotImplementedException)
         {
@@ -122,7 +122,7 @@ public static class Inspection
         }
     }
 
-    private static void Control(Action<ServiceController> action)
+    private static void ControlService(Action<ServiceController> action)
     {
         using var service = new ServiceController(ServiceName);
         action(service);
