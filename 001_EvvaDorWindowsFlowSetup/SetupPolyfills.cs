@@ -123,7 +123,7 @@ internal static class SetupPolyfills
 
     extension(TextBox box)
     {
-        /// <summary>Mono's TextBox has no placeholder: the hint is shown as the tooltip instead.</summary>
+        /// <summary>net48's TextBox has no placeholder: the hint is kept as the box's accessible description.</summary>
         public string PlaceholderText
         {
             get => box.AccessibleDescription ?? string.Empty;
@@ -153,9 +153,7 @@ internal static class SetupPolyfills
         void ICollection<string>.Add(string argument)
         {
             Add(argument);
-            var quoted = argument.Length > 0 && argument.IndexOfAny(new[] { ' ', '\t', '"' }) < 0
-                ? argument
-                : "\"" + argument.Replace("\\\"", "\\\\\"").Replace("\"", "\\\"") + "\"";
+            var quoted = EvvaDor.WindowsFlow.Setup.Elevation.Quote(argument);
             info.Arguments = string.IsNullOrEmpty(info.Arguments) ? quoted : info.Arguments + " " + quoted;
         }
     }

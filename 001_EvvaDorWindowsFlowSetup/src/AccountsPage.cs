@@ -35,7 +35,8 @@ public sealed class AccountsPage : UserControl
         Controls.Add(buttons);
         Controls.Add(_status);
         Theme.StyleButtons(this, (Button)buttons.Controls[0]);
-        Load();
+        // Lists the accounts; a Settings.json that cannot be read is shown in the page.
+        Do(() => { });
     }
 
     private string? Selected => _list.SelectedItems.Count > 0 ? _list.SelectedItems[0].Text : null;
@@ -90,16 +91,15 @@ public sealed class AccountsPage : UserControl
 
     private void Add(bool domain)
     {
-        using var dialog = new PasswordDialog(domain ? "Konto domenowe robota" : "Konto lokalne robota", askName: true, domain: domain);
+        using var dialog = new PasswordDialog(domain ? "Konto domenowe robota" : "Konto lokalne robota", askName: true, existing: domain, domain: domain);
         if (dialog.ShowDialog(this) != DialogResult.OK) return;
-        var name = dialog.AccountName;
-        if (domain)
+        var name = domain ? LocalAccounts.ResolveDomainAccount(dialog.AccountName) : dialog.AccountName;
+        // The password of an account that already exists is not ours to choose: it is checked first.
+        if (domain || LocalAccounts.List().Any(a => string.Equals(a.Name, name, StringComparison.OrdinalIgnoreCase)))
         {
-            name = LocalAccounts.ResolveDomainAccount(name);
+            CheckPassword(name, dialog.Password);
             LocalAccounts.Prepare(name);
         }
-        else if (LocalAccounts.List().Any(a => string.Equals(a.Name, name, StringComparison.OrdinalIgnoreCase)))
-            LocalAccounts.Prepare(name);
         else
             LocalAccounts.Create(name, dialog.Password);
         StorePassword(name, dialog.Password);
@@ -111,9 +111,11 @@ public sealed class AccountsPage : UserControl
     private void SetPassword()
     {
         if (Selected is not { } name) return;
-        using var dialog = new PasswordDialog("Hasło konta " + name, askName: false, suggestedName: name);
+        var domain = LocalAccounts.IsDomainLogin(name);
+        using var dialog = new PasswordDialog("Hasło konta " + name, askName: false, suggestedName: name, existing: domain, domain: domain);
         if (dialog.ShowDialog(this) != DialogResult.OK) return;
-        if (!LocalAccounts.IsDomainLogin(name)) LocalAccounts.SetPassword(name, dialog.Password);
+        if (domain) CheckPassword(name, dialog.Password);
+        else LocalAccounts.SetPassword(name, dialog.Password);
         StorePassword(name, dialog.Password);
     }
 
@@ -135,6 +137,12 @@ public sealed class AccountsPage : UserControl
         var store = RobotAccountStore.Load();
         store.Remove(name);
         store.Save();
+    }
+
+    /// <summary>Windows' reason when the password does not log on to the account; nothing is stored then.</summary>
+    private static void CheckPassword(string name, string password)
+    {
+        if (LocalAccounts.CheckPassword(name, password) is { } problem) throw new InvalidOperationException(problem);
     }
 
     private static void StorePassword(string name, string password)

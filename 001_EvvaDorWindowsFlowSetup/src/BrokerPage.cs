@@ -1,3 +1,4 @@
+using System.Text.Json;
 using EvvaDor.WindowsFlow.ClassLibrary.Model;
 
 namespace EvvaDor.WindowsFlow.Setup;
@@ -18,13 +19,20 @@ public sealed class BrokerPage : UserControl
     {
         _installDir = installDir;
         Dock = DockStyle.Fill;
-        var settings = SettingsStore.Load(installDir);
-        _url.Text = settings.GetString(nameof(InstallationSettings.BrokerConsoleUrl));
-        _login.Text = settings.GetString(nameof(InstallationSettings.BrokerConsoleLogin));
-        _password.Text = settings.GetString(nameof(InstallationSettings.BrokerConsolePassword));
-        _operator.Text = settings.GetString(nameof(InstallationSettings.OperatorName));
-        _realm.Text = settings.GetString(nameof(InstallationSettings.RealmName));
-        _licences.Value = Math.Max(1, Math.Min(100, settings.GetInt(nameof(InstallationSettings.NumberOfLicensesRDS), 1)));
+        try
+        {
+            var settings = SettingsStore.Load(installDir);
+            _url.Text = settings.GetString(nameof(InstallationSettings.BrokerConsoleUrl));
+            _login.Text = settings.GetString(nameof(InstallationSettings.BrokerConsoleLogin));
+            _password.Text = settings.GetString(nameof(InstallationSettings.BrokerConsolePassword));
+            _operator.Text = settings.GetString(nameof(InstallationSettings.OperatorName));
+            _realm.Text = settings.GetString(nameof(InstallationSettings.RealmName));
+            _licences.Value = Math.Max(1, Math.Min(100, settings.GetInt(nameof(InstallationSettings.NumberOfLicensesRDS), 1)));
+        }
+        catch (Exception exception) when (exception is JsonException or IOException or UnauthorizedAccessException)
+        {
+            Show(exception.Message, false);
+        }
 
         var fields = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, ColumnCount = 2 };
         foreach (var (label, control) in new (string, Control)[]
@@ -67,7 +75,7 @@ public sealed class BrokerPage : UserControl
             _url.Text = settings.GetString(nameof(InstallationSettings.BrokerConsoleUrl));
             Show("Zapisano w " + settings.FilePath + ". Usługa przeczyta nowe ustawienia przy następnym sprawdzeniu.", true);
         }
-        catch (Exception exception) when (exception is FormatException or IOException or UnauthorizedAccessException)
+        catch (Exception exception) when (exception is FormatException or JsonException or IOException or UnauthorizedAccessException)
         {
             Show(exception.Message, false);
         }
@@ -82,7 +90,7 @@ public sealed class BrokerPage : UserControl
         }
         catch (Exception exception)
         {
-            Show("Nie udało się połączyć: " + exception.Message, false);
+            Show("Nie udało się połączyć: " + exception.GetBaseException().Message, false);
         }
     }
 

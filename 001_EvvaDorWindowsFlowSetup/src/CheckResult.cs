@@ -37,8 +37,17 @@ public static class Inspection
     /// <param name="openPage">Opens a page of the main window by its title, for fixes made there.</param>
     public static async Task<List<CheckResult>> RunAsync(string installDir, Action<string> openPage)
     {
-        var settings = SettingsStore.Load(installDir);
-        var results = new List<CheckResult> { SettingsFile(installDir), await Broker(settings, openPage) };
+        var results = new List<CheckResult> { SettingsFile(installDir) };
+        // A Settings.json that cannot be read is shown by its own row; the checks that read it are left out.
+        SettingsStore? settings = null;
+        try
+        {
+            settings = SettingsStore.Load(installDir);
+            results.Add(await Broker(settings, openPage));
+        }
+        catch (Exception exception) when (exception is IOException or JsonException or UnauthorizedAccessException)
+        {
+        }
         foreach (var tool in new[] { "evvador-cli.exe", "wfreerdp.exe" })
             results.Add(Tool(installDir, tool));
         results.Add(Service());
@@ -46,6 +55,7 @@ public static class Inspection
         results.Add(new CheckResult("Licencja", "Licencja Evvador",
             license.Status == ClassLibrary.Licensing.LicenseStatus.Valid ? CheckState.Ok : CheckState.Error,
             license.Reason ?? "Licencja jest ważna."));
+        if (settings is null) return results;
         var accounts = settings.RobotAccounts;
         results.Add(accounts.Count > 0
             ? new CheckResult("Konta robotów", "Konta robotów", CheckState.Ok, string.Join(", ", accounts))
@@ -86,7 +96,7 @@ public static class Inspection
         }
         catch (Exception exception)
         {
-            return new CheckResult("Broker", "Połączenie z brokerem", CheckState.Error, exception.Message, "Ustaw", () => openPage("Broker"));
+            return new CheckResult("Broker", "Połączenie z brokerem", CheckState.Error, exception.GetBaseException().Message, "Ustaw", () => openPage("Broker"));
         }
     }
 

@@ -14,7 +14,7 @@ public sealed class JavaPage : UserControl
         var javaButtons = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true };
         foreach (var (text, action) in new (string, Action)[]
                  {
-                     ("Ustaw jako EBS_JAVA_HOME", () => { if (_installs.SelectedItem is JavaInstall java) JavaSetup.SetJavaHome(java.Directory); }),
+                     ("Ustaw jako EBS_JAVA_HOME", SetJavaHome),
                      ("Włącz most dostępności", () => JavaSetup.EnableAccessBridge(JavaSetup.EffectiveHome)),
                      ("Zainstaluj z pliku...", InstallFromFile),
                  })
@@ -47,9 +47,12 @@ public sealed class JavaPage : UserControl
     {
         try
         {
+            var chosen = _installs.SelectedItem;
             _installs.Items.Clear();
             foreach (var java in JavaSetup.FindInstalls())
                 _installs.Items.Add(java);
+            // The Java chosen before the list was read again stays chosen for the action.
+            _installs.SelectedItem = chosen;
             var home = JavaSetup.EffectiveHome;
             _home.Text = $"Java agenta: {home} (most dostępności: {(JavaSetup.IsAccessBridgeEnabled(home) ? "włączony" : "wyłączony")})";
             action();
@@ -60,6 +63,13 @@ public sealed class JavaPage : UserControl
         }
     }
 
+    private void SetJavaHome()
+    {
+        var java = _installs.SelectedItem as JavaInstall ?? throw new InvalidOperationException("Wybierz instalację Javy z listy.");
+        JavaSetup.SetJavaHome(java.Directory);
+        Show($"Ustawiono {JavaSetup.JavaHomeVariable}: {java.Directory}.", true);
+    }
+
     private void SaveSites()
     {
         var sites = _sites.Lines.Select(s => s.Trim()).Where(s => s.Length > 0).ToList();
@@ -67,7 +77,7 @@ public sealed class JavaPage : UserControl
         if (problems.Count > 0) throw new FormatException(string.Join("\n", problems));
         JavaSetup.SaveExceptionSites(sites);
         _sites.Lines = JavaSetup.ReadExceptionSites().ToArray();
-        Show($"Zapisano wyjątków witryn: {sites.Count}.", true);
+        Show($"Zapisano wyjątków witryn: {_sites.Lines.Length}.", true);
     }
 
     private void InstallFromFile()

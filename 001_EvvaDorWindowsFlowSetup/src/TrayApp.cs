@@ -1,3 +1,4 @@
+using System.Text.Json;
 using EvvaDor.WindowsFlow.ClassLibrary;
 using EvvaDor.WindowsFlow.ClassLibrary.Model;
 
@@ -38,7 +39,15 @@ public sealed class TrayApp : ApplicationContext
         Popup?.Close();
         var list = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true, Padding = new Padding(12) };
         list.Controls.Add(new Label { Text = "Ostatnie uruchomienia", AutoSize = true, Font = Theme.SectionFont });
-        var destination = SettingsStore.Load(_installDir).GetString(nameof(InstallationSettings.DestinationFolder));
+        var destination = "";
+        try
+        {
+            destination = SettingsStore.Load(_installDir).GetString(nameof(InstallationSettings.DestinationFolder));
+        }
+        catch (Exception exception) when (exception is JsonException or IOException or UnauthorizedAccessException)
+        {
+            list.Controls.Add(new Label { Text = exception.Message, AutoSize = true, ForeColor = Theme.Danger });
+        }
         var runs = string.IsNullOrWhiteSpace(destination) ? new List<RunRecord>() : RunHistory.Load(destination, 5);
         if (runs.Count == 0) list.Controls.Add(new Label { Text = "Brak uruchomień.", AutoSize = true, ForeColor = Theme.Muted });
         foreach (var run in runs)

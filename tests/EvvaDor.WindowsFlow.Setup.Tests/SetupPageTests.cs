@@ -1,5 +1,6 @@
 using EvvaDor.WindowsFlow.ClassLibrary;
 using EvvaDor.WindowsFlow.ClassLibrary.Model;
+using RabbitMQ.Client;
 
 namespace EvvaDor.WindowsFlow.Setup.Tests;
 
@@ -20,11 +21,15 @@ public class SetupPageTests
     [Fact]
     public void The_broker_test_connects_over_tls_with_the_right_password_and_names_the_refusal_of_a_wrong_one()
     {
+        // The platform's side: the exchange the test looks for.
+        using (var connection = new ConnectionFactory { UserName = "evvador", Password = "evvador" }.CreateConnectionAsync().GetAwaiter().GetResult())
+        using (var channel = connection.CreateChannelAsync().GetAwaiter().GetResult())
+            channel.ExchangeDeclareAsync("tasks", ExchangeType.Topic, durable: true).GetAwaiter().GetResult();
         using var right = new BrokerPage(Setup.InstallFolder(Broker("evvador")));
         using var wrong = new BrokerPage(Setup.InstallFolder(Broker("wrong")));
 
         Assert.StartsWith("Połączono z localhost:5671.", TestBroker(right));
-        Assert.StartsWith("Nie udało się połączyć:", TestBroker(wrong));
+        Assert.StartsWith("Nie udało się połączyć: ACCESS_REFUSED", TestBroker(wrong));
     }
 
     [Fact]
@@ -65,12 +70,21 @@ public class SetupPageTests
     }
 
     [Fact]
-    public void Java_exception_sites_are_validated_and_saved_into_the_deployment_folder()
+    public void The_chosen_java_becomes_the_agents_and_exception_sites_are_validated_and_saved_into_the_deployment_folder()
     {
+        // Mono has no Program Files folder, so the page looks for Java under the current folder.
+        var jre = Path.Combine("Java", "jre-test");
+        Directory.CreateDirectory(Path.Combine(jre, "bin"));
+        File.WriteAllText(Path.Combine(jre, "bin", "java.exe"), "");
         using var page = new JavaPage();
         var sites = Setup.Field<TextBox>(page, "_sites");
         var status = Setup.Field<Label>(page, "_status");
         var save = Setup.All<Button>(page).Single(b => b.Text == "Zapisz wyjątki witryn");
+
+        var installs = Setup.Field<ListBox>(page, "_installs");
+        installs.SelectedItem = installs.Items.Cast<JavaInstall>().Single(java => java.Name == "jre-test");
+        Setup.All<Button>(page).Single(b => b.Text == "Ustaw jako EBS_JAVA_HOME").PerformClick();
+        Assert.Equal($"Ustawiono EBS_JAVA_HOME: {jre}.", status.Text);
 
         sites.Text = "https://ebs.example\r\nftp://files.example";
         save.PerformClick();
@@ -78,7 +92,7 @@ public class SetupPageTests
 
         sites.Text = "https://ebs.example\r\nhttp://forms.example:8000\r\nhttps://EBS.example";
         save.PerformClick();
-        Assert.Equal("Zapisano wyjątków witryn: 3.", status.Text);
+        Assert.Equal("Zapisano wyjątków witryn: 2.", status.Text);
         Assert.Equal(new[] { "https://ebs.example", "http://forms.example:8000" }, JavaSetup.ReadExceptionSites());
         Assert.True(File.Exists(Path.Combine(JavaSetup.DeploymentDir, "deployment.config")));
     }

@@ -1,3 +1,4 @@
+using System.Text.Json;
 using EvvaDor.WindowsFlow.ClassLibrary;
 using EvvaDor.WindowsFlow.ClassLibrary.Licensing;
 using EvvaDor.WindowsFlow.ClassLibrary.Model;
@@ -59,12 +60,18 @@ public class WindowTests
     }
 
     [Fact]
-    public void The_first_run_opens_on_the_inspection_and_every_page_opens()
+    public void The_first_run_opens_on_the_inspection_which_shows_why_settings_json_does_not_parse_and_every_page_opens()
     {
-        using var form = new MainForm(Setup.InstallFolder("{}"), true, null);
+        const string broken = """{ "brokerconsoleurl": """;
+        using var form = new MainForm(Setup.InstallFolder(broken), true, null);
         form.Show();
         var pages = Setup.All<TabControl>(form).First();
         Assert.Equal("Inspekcja", pages.SelectedTab.Text);
+        var grid = Setup.All<DataGridView>(Setup.Field<InspectionPage>(form, "_inspection")).Single();
+        Setup.Until(() => grid.Rows.Count > 0, 30, "the inspection");
+        var row = grid.Rows.Cast<DataGridViewRow>().Single(r => (string)r.Cells["Name"].Value == "Tools\\Settings.json");
+        Assert.Equal((CheckState.Error, Assert.ThrowsAny<JsonException>(() => JsonDocument.Parse(broken)).Message),
+            (row.Cells["State"].Value, row.Cells["Detail"].Value));
 
         foreach (var title in new[] { "Uruchom automatyzację", "Historia uruchomień", "Inspekcja", "Broker", "Konta robotów", "Java / EBS" })
         {
