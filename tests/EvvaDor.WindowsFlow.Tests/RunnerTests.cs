@@ -146,6 +146,27 @@ public class RunnerTests
         Assert.Contains("[PHASE 2] Environment cache: NotUsed (conda not found at", File.ReadAllText(robot.File("logs.txt")));
         Assert.True(Directory.Exists(robot.File(".venv")));
     }
+
+    [Fact]
+    public void The_shared_environment_cache_is_built_by_the_first_robot_and_hit_by_the_second_which_runs_on_it()
+    {
+        using var agent = new Agent(s =>
+        {
+            s["envCacheEnabled"] = true;
+            s["debugDisableRabbitMQ"] = true;
+        });
+        var first = new Robot(agent);
+        var second = new Robot(agent, "open('output/prefix.txt', 'w').write(sys.prefix)");
+
+        RunRobotRunner(agent, first);
+        RunRobotRunner(agent, second);
+
+        Assert.Contains("[PHASE 2] Environment cache: Used (built into cache, shared", File.ReadAllText(first.File("logs.txt")));
+        Assert.Contains("[PHASE 2] Environment cache: Used (cache hit, shared", File.ReadAllText(second.File("logs.txt")));
+        Assert.Equal("SUCCESS", second.Result!.Status);
+        Assert.StartsWith(Path.Combine(agent.Destination, "envcache"), File.ReadAllText(second.File("output/prefix.txt")));
+        Assert.False(Directory.Exists(second.File(".venv")));
+    }
 }
 
 /// <summary>Apart from <see cref="RunnerTests"/>: the shortest stage limit the CLI takes is a minute.</summary>

@@ -66,7 +66,9 @@ public class ServiceTests
         var refusal = await platform.Receive(status, "q-" + agent.OperatorName, 30);
         Assert.NotNull(refusal);
         Assert.Contains("\"status\": \"SYSTEM_ERROR\"", refusal);
-        Assert.Contains("\"description\"", refusal);
+        // The description is the reason the licence gate gave, as the service logged it.
+        var description = JsonDocument.Parse(refusal!).RootElement.GetProperty("description").GetString();
+        agent.WaitForLog("EvvaDor_UtilsLog.txt", $"REFUSING TASK q-{agent.OperatorName}: {description}");
         agent.WaitForLog(ServiceLog, "[TASK PROCESSING] Skipping finished task: " + Path.GetFileName(leftover));
         Eventually.True(() => !File.Exists(queued) && !File.Exists(leftover), 10, () => "queued files were left");
         Assert.Null(await platform.Receive(status, "done-" + agent.OperatorName, 2));
