@@ -19,9 +19,8 @@ public sealed class BrokerPage : UserControl
     {
         _installDir = installDir;
         Dock = DockStyle.Fill;
-        try
+        if (SettingsStore.TryLoad(installDir, out var problem) is { } settings)
         {
-            var settings = SettingsStore.Load(installDir);
             _url.Text = settings.GetString(nameof(InstallationSettings.BrokerConsoleUrl));
             _login.Text = settings.GetString(nameof(InstallationSettings.BrokerConsoleLogin));
             _password.Text = settings.GetString(nameof(InstallationSettings.BrokerConsolePassword));
@@ -29,10 +28,8 @@ public sealed class BrokerPage : UserControl
             _realm.Text = settings.GetString(nameof(InstallationSettings.RealmName));
             _licences.Value = Math.Max(1, Math.Min(100, settings.GetInt(nameof(InstallationSettings.NumberOfLicensesRDS), 1)));
         }
-        catch (Exception exception) when (exception is JsonException or IOException or UnauthorizedAccessException)
-        {
-            Show(exception.Message, false);
-        }
+        else
+            Show(problem!, false);
 
         var fields = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, ColumnCount = 2 };
         foreach (var (label, control) in new (string, Control)[]

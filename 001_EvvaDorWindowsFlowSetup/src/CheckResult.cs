@@ -39,15 +39,8 @@ public static class Inspection
     {
         var results = new List<CheckResult> { SettingsFile(installDir) };
         // A Settings.json that cannot be read is shown by its own row; the checks that read it are left out.
-        SettingsStore? settings = null;
-        try
-        {
-            settings = SettingsStore.Load(installDir);
-            results.Add(await Broker(settings, openPage));
-        }
-        catch (Exception exception) when (exception is IOException or JsonException or UnauthorizedAccessException)
-        {
-        }
+        var settings = SettingsStore.TryLoad(installDir, out _);
+        if (settings is not null) results.Add(await Broker(settings, openPage));
         foreach (var tool in new[] { "evvador-cli.exe", "wfreerdp.exe" })
             results.Add(Tool(installDir, tool));
         results.Add(Service());

@@ -51,6 +51,21 @@ public sealed class SettingsStore
         return new SettingsStore(path, root);
     }
 
+    /// <summary>Load, or null with the reason when the file cannot be read or does not parse.</summary>
+    public static SettingsStore? TryLoad(string installDir, out string? problem)
+    {
+        problem = null;
+        try
+        {
+            return Load(installDir);
+        }
+        catch (Exception exception) when (exception is JsonException or IOException or UnauthorizedAccessException)
+        {
+            problem = exception.Message;
+            return null;
+        }
+    }
+
     public string GetString(string propertyName, string fallback = "") =>
         _root[Key(propertyName)] is JsonValue { } v && v.TryGetValue<string>(out var value) ? value : fallback;
 

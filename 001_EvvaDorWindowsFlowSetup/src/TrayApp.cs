@@ -1,4 +1,3 @@
-using System.Text.Json;
 using EvvaDor.WindowsFlow.ClassLibrary;
 using EvvaDor.WindowsFlow.ClassLibrary.Model;
 
@@ -39,15 +38,8 @@ public sealed class TrayApp : ApplicationContext
         Popup?.Close();
         var list = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true, Padding = new Padding(12) };
         list.Controls.Add(new Label { Text = "Ostatnie uruchomienia", AutoSize = true, Font = Theme.SectionFont });
-        var destination = "";
-        try
-        {
-            destination = SettingsStore.Load(_installDir).GetString(nameof(InstallationSettings.DestinationFolder));
-        }
-        catch (Exception exception) when (exception is JsonException or IOException or UnauthorizedAccessException)
-        {
-            list.Controls.Add(new Label { Text = exception.Message, AutoSize = true, ForeColor = Theme.Danger });
-        }
+        var destination = SettingsStore.TryLoad(_installDir, out var problem)?.GetString(nameof(InstallationSettings.DestinationFolder));
+        if (problem is not null) list.Controls.Add(new Label { Text = problem, AutoSize = true, ForeColor = Theme.Danger });
         var runs = string.IsNullOrWhiteSpace(destination) ? new List<RunRecord>() : RunHistory.Load(destination, 5);
         if (runs.Count == 0) list.Controls.Add(new Label { Text = "Brak uruchomień.", AutoSize = true, ForeColor = Theme.Muted });
         foreach (var run in runs)
