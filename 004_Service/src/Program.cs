@@ -41,9 +41,9 @@ internal class Program
                         File.WriteAllText(Path.Combine(toolsDirPath, "Settings.json"), installationSettingJson);
 
                         // CliWrap throws on a non-zero sc exit code, so a failed create skips the
-                        // start.
+                        // start. The image path is quoted, so a folder with spaces names one program.
                         var createServiceCmd = await Cli.Wrap("sc")
-                            .WithArguments(new[] { "create", "EvvaDor WindowsFlow Service", "binPath=", filePath, "start=", "auto" })
+                            .WithArguments(new[] { "create", "EvvaDor WindowsFlow Service", "binPath=", $"\"{filePath}\"", "start=", "auto" })
                             .ExecuteAsync();
 
                         var startServiceCmd = await Cli.Wrap("sc")
@@ -53,10 +53,11 @@ internal class Program
 
                     else if (args[0] == "/Uninstall")
                     {
-                        // Stop precedes delete; if stop fails (for example the service is not
-                        // running), the throw skips delete.
+                        // Stop precedes delete; a failed stop (for example the service is not
+                        // running) does not skip delete.
                         var stopServiceCmd = await Cli.Wrap("sc")
                             .WithArguments(new[] { "stop", "EvvaDor WindowsFlow Service" })
+                            .WithValidation(CommandResultValidation.None)
                             .ExecuteAsync();
 
                         var deleteServiceCmd = await Cli.Wrap("sc")
@@ -66,8 +67,9 @@ internal class Program
                 }
                 catch (Exception ex)
                 {
-                    // Errors are only printed; the process still exits normally.
+                    // Errors are printed and the process exits with a failure code.
                     Console.WriteLine(ex);
+                    Environment.ExitCode = 1;
                 }
                 return;
             }

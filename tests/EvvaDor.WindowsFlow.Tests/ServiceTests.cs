@@ -107,13 +107,18 @@ public class ServiceTests
         Assert.False(File.Exists(record));
         Assert.Contains("IndexOutOfRangeException", agent.Log(Service + ".out"));
 
+        // A registered service that is not running is deleted too.
+        Process.Start(Path.Combine(Agent.RepoRoot, "stubs", "sc"), "create \"EvvaDor WindowsFlow Service\" binPath= /bin/true")!.WaitForExit();
+        Assert.True(agent.Start(Service, "/Uninstall").WaitForExit(60_000));
+        Assert.False(File.Exists(record));
+
         Assert.True(agent.Start(Service, "/Install", "amqps://localhost:5671", Platform.User, Platform.Password, agent.Destination, "2").WaitForExit(60_000));
         using (var settings = JsonDocument.Parse(File.ReadAllText(agent.SettingsPath)))
         {
             Assert.Equal("amqps://localhost:5671", settings.RootElement.GetProperty("brokerconsoleurl").GetString());
             Assert.Equal(2, settings.RootElement.GetProperty("numberOfLicensesRDS").GetInt32());
         }
-        Assert.Contains("binPath=" + Path.Combine(agent.Folder, Service), File.ReadAllText(record));
+        Assert.Contains($"binPath=\"{Path.Combine(agent.Folder, Service)}\"", File.ReadAllText(record));
         Eventually.True(() => File.Exists(Path.Combine(agent.Folder, ServiceLog)) && agent.Log(ServiceLog).Contains("STARTUP: SUCCESS"), 30,
             () => "the service did not start: " + agent.Log(ServiceLog));
 
