@@ -1154,7 +1154,7 @@ public static class Utils
             }
 
             ProcessManager processManager = new ProcessManager();
-            Process rdpProcess = processManager.CreateProcess(
+            using Process rdpProcess = processManager.CreateProcess(
                 rdpExePath,
                 arguments
             );
@@ -1255,7 +1255,7 @@ public static class Utils
         Thread.Sleep(5000);
 
         var userProcessRunnerPath = Path.Combine(AppContext.BaseDirectory, "EvvaDor.WindowsFlow.UserProcessRunner.exe");
-        var userProcessRunnerArgs = $"\"{robotPath}\" {taskObject.ProcessId} {taskObject.Credentials.Rdp.Resolution.Height} {taskObject.Credentials.Rdp.Resolution.Width} {CryptoUtils.Decypher(taskObject.Credentials.Rdp.Login)}";
+        var userProcessRunnerArgs = $"\"{robotPath}\" \"{taskObject.ProcessId}\" {taskObject.Credentials.Rdp.Resolution.Height} {taskObject.Credentials.Rdp.Resolution.Width} \"{CryptoUtils.Decypher(taskObject.Credentials.Rdp.Login)}\"";
         var debugLogPath = Path.Combine(robotPath, "StartProcessAsCurrentUser_DEBUG.txt");
 
         LoggingUtils.Log(logPath, $"Starting UserProcessRunner...", logger: null);

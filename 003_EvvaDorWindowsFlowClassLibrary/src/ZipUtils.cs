@@ -42,8 +42,8 @@ public static class ZipUtils
 
         try
         {
-            // Extraction is blocking, so it is pushed onto the thread pool. Failures are swallowed
-            // after the console message, so callers cannot tell success from failure.
+            // Extraction is blocking, so it is pushed onto the thread pool. Failures are rethrown
+            // after the console message, so callers can tell success from failure.
             await Task.Run(() => { ZipFile.ExtractToDirectory(zipFilePath, extractPath, true); });
 
             Console.WriteLine("ZIP file extracted successfully.");
@@ -51,6 +51,7 @@ public static class ZipUtils
         catch (Exception ex)
         {
             Console.WriteLine("An error occurred while extracting the ZIP file: " + ex.Message);
+            throw;
         }
     }
 
@@ -99,7 +100,7 @@ public static class ZipUtils
     {
         // The zip goes into the parent of the folder being zipped, so it is not written inside the
         // folder it is compressing.
-        var zipFilePath = Path.Combine(Path.GetDirectoryName(folderToZip), zipFile);
+        var zipFilePath = Path.Combine(Path.GetDirectoryName(folderToZip.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)), zipFile);
 
 
         await Task.Run(() =>

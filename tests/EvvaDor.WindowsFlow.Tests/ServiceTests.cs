@@ -3,6 +3,8 @@ using System.Text.Json;
 using EvvaDor.WindowsFlow.ClassLibrary;
 using EvvaDor.WindowsFlow.ClassLibrary.Model;
 using EvvaDor.WindowsFlow.ClassLibrary.Processes.Model;
+using EvvaDor.WindowsFlow.ClassLibrary.RabbitMQ;
+using Microsoft.Extensions.Configuration;
 
 namespace EvvaDor.WindowsFlow.Tests;
 
@@ -175,6 +177,18 @@ public class ServiceConfigurationTests
         Agent.Terminate(service);
         Assert.Contains("[SHUTDOWN] RabbitMQ cleanup completed", agent.Log(ServiceTests.ServiceLog));
         Assert.Contains("Task intake stopped", agent.Log(ServiceTests.RabbitLog));
+    }
+
+    [Fact]
+    public async Task A_bare_host_name_or_none_reaches_the_broker_on_its_tls_port()
+    {
+        foreach (var host in new[] { "localhost", null })
+        {
+            var factory = new RabbitMqConnectionFactory(new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
+                { ["RabbitMQ:Host"] = host, ["RabbitMQ:User"] = Platform.User, ["RabbitMQ:Password"] = Platform.Password }).Build());
+            await using var connection = await factory.CreateConnection();
+            Assert.True(connection.IsOpen, host);
+        }
     }
 }
 

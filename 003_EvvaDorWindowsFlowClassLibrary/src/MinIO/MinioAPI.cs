@@ -51,7 +51,7 @@ namespace EvvaDor.WindowsFlow.ClassLibrary.MinIO
             {
                 var split = tasksBucketName.Split("/");
 
-                prefix = tasksBucketName.Split("/")[2];
+                prefix = string.Join("/", split.Skip(2));
                 tasksBucketName = split[1];
 
                 LoggingUtils.Log(Path.Combine(_loggingDirectory, "EvvaDor_MinioLog.txt"), "Parsed bucket: " + tasksBucketName + ", prefix: " + prefix, _logger);
@@ -110,13 +110,14 @@ namespace EvvaDor.WindowsFlow.ClassLibrary.MinIO
                     {
                         fileCount++;
                         string fileName = Path.GetFileName(item.Key);
+                        string keyFolder = item.Key.Substring(0, item.Key.Length - fileName.Length);
                         string filePath = string.Join(
                             Path.AltDirectorySeparatorChar,
                             destinationPath,
                             "roboty",
                             login,
                             $"robot_{processId}",
-                            item.Key.Replace(fileName, "").Replace(prefix, ""),
+                            keyFolder.StartsWith(prefix, StringComparison.Ordinal) ? keyFolder.Substring(prefix.Length) : keyFolder,
                             Path.GetFileName(fileName)
                             );
 
@@ -170,6 +171,10 @@ namespace EvvaDor.WindowsFlow.ClassLibrary.MinIO
                 LoggingUtils.Log(Path.Combine(_loggingDirectory, "EvvaDor_MinioLog.txt"), "Exception Type: " + ex.GetType().Name, _logger, Microsoft.Extensions.Logging.LogLevel.Error);
                 LoggingUtils.Log(Path.Combine(_loggingDirectory, "EvvaDor_MinioLog.txt"), "Exception Message: " + ex.Message, _logger, Microsoft.Extensions.Logging.LogLevel.Error);
                 LoggingUtils.Log(Path.Combine(_loggingDirectory, "EvvaDor_MinioLog.txt"), "Stack Trace: " + ex.StackTrace, _logger, Microsoft.Extensions.Logging.LogLevel.Error);
+            }
+            finally
+            {
+                minioClient.Dispose();
             }
 
             await Task.Delay(1000);
@@ -262,6 +267,10 @@ namespace EvvaDor.WindowsFlow.ClassLibrary.MinIO
             {
                 LoggingUtils.Log(Path.Combine(_loggingDirectory, "EvvaDor_MinioLog.txt"), e.ToString(), _logger, Microsoft.Extensions.Logging.LogLevel.Error);
             }
+            finally
+            {
+                minioClient.Dispose();
+            }
         }
 
         public async Task<bool> UploadFile(string sourceFilePath, string destinationPath, string contentType)
@@ -313,6 +322,10 @@ namespace EvvaDor.WindowsFlow.ClassLibrary.MinIO
             {
                 LoggingUtils.Log(Path.Combine(_loggingDirectory, "EvvaDor_MinioLog.txt"), e.ToString(), _logger, Microsoft.Extensions.Logging.LogLevel.Error);
                 return false;
+            }
+            finally
+            {
+                minioClient.Dispose();
             }
         }
         public async Task<bool> UploadFilesInFolder(
@@ -380,6 +393,10 @@ namespace EvvaDor.WindowsFlow.ClassLibrary.MinIO
                 LoggingUtils.Log(Path.Combine(_loggingDirectory, "EvvaDor_MinioLog.txt"), e.ToString(), _logger, Microsoft.Extensions.Logging.LogLevel.Error);
                 return false;
             }
+            finally
+            {
+                minioClient.Dispose();
+            }
         }
 
         private string ParseBucketName(string source)
@@ -402,6 +419,8 @@ namespace EvvaDor.WindowsFlow.ClassLibrary.MinIO
 
         private string ParseFilePathInBucket(string source)
         {
+            source = source.Replace('\\', '/');
+
             if (source.StartsWith('/'))
             {
                 int secondSlashIndex = source.IndexOf("/", 1);

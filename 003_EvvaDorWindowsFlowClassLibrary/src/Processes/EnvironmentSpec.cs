@@ -33,9 +33,12 @@ public sealed class EnvironmentSpec
     /// <summary>An indented child of a block mapping.</summary>
     private static readonly Regex ChildKey = new(@"^\s+(?<key>[A-Za-z_][\w-]*)\s*:\s*(?<value>.*?)\s*$");
 
-    /// <summary>A line of a dependency file that depends on another file or a local path.</summary>
+    /// <summary>
+    /// A line of a dependency file that depends on another file or a local path: a drive, rooted
+    /// or relative path (a word with a slash before any scheme's colon), not a URL.
+    /// </summary>
     private static readonly Regex LocalReference = new(
-        @"(^|\s|-\s*)(-r|-c|-e|--requirement|--constraint|--editable)(\s|=|$)|file:|(^|[\s=@])\.{1,2}[\\/]",
+        @"(^|\s|-\s*)(-r|-c|-e|--requirement|--constraint|--editable)(\s|=|$)|file:|(^|[\s=@])([A-Za-z]:)?[\w.\-\\/]*[\\/]",
         RegexOptions.Multiline);
 
     public EnvironmentKind Kind { get; }

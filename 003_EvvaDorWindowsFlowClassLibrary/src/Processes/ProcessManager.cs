@@ -43,7 +43,7 @@ public class ProcessManager
         // Input is redirected but never written or closed here, and output is not redirected, so
         // the child writes to the inherited console and the call blocks until it exits, with no
         // timeout.
-        var process = new Process
+        using var process = new Process
         {
             StartInfo = new ProcessStartInfo
             {
@@ -143,8 +143,8 @@ public class ProcessManager
         string workingDirectory = "", int timeoutMinutes = 0, string pathPrefix = "",
         IReadOnlyDictionary<string, string>? environmentOverrides = null)
     {
-        // Without an output file nothing is redirected to a handler or logged, and the two close
-        // events start already set so the drain wait below returns at once.
+        // Without an output file the output is read and dropped, nothing is logged, and the two
+        // close events start already set so the drain wait below returns at once.
         var hasOutputFile = !string.IsNullOrEmpty(outputFilePath);
 
         // A missing executable must fail LOUD instead of leaving an empty log behind.
@@ -257,12 +257,13 @@ public class ProcessManager
             {
             }
 
+            // Reading starts only after Start and after stdin is closed; calling
+            // BeginOutputReadLine before Start throws. It starts with or without an output file,
+            // so a child writing more than a pipe holds never blocks.
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
             if (hasOutputFile)
             {
-                // Reading starts only after Start and after stdin is closed; calling
-                // BeginOutputReadLine before Start throws.
-                process.BeginOutputReadLine();
-                process.BeginErrorReadLine();
                 LoggingUtils.Log(outputFilePath, $"Started with PID: {process.Id}");
             }
 
@@ -424,8 +425,8 @@ public class ProcessManager
 
     /// <summary>
     /// Runs RefreshEnv.cmd and then innerCommand through the shell's stdin so the inner command
-    /// sees refreshed variables. Stdout is read fully before stderr, so a child filling the stderr
-    /// pipe first can block both sides.
+    /// sees refreshed variables. Stderr is read while stdout is, so a child filling the stderr
+    /// pipe first cannot block both sides.
     /// </summary>
     public int StartCommandAndWaitForExitInnerCommand(string command, string innerCommand, string arguments = "",
         string outputFilePath = "")
@@ -453,8 +454,9 @@ public class ProcessManager
                     // hangs.
                     sw.WriteLine("exit");
                     // Capture the error output
+                    var errorRead = process.StandardError.ReadToEndAsync();
                     var output = process.StandardOutput.ReadToEnd();
-                    var error = process.StandardError.ReadToEnd();
+                    var error = errorRead.Result;
                     LoggingUtils.Log(outputFilePath, output, null, LogLevel.Information);
                     if (!string.IsNullOrEmpty(error))
                     {
@@ -470,8 +472,8 @@ public class ProcessManager
 
 
     /// <summary>
-    /// Output events are subscribed but BeginOutputReadLine is never called, so they never fire;
-    /// stdout is only read when an output file is given.
+    /// Stdout goes to the output file when one is given, otherwise the output event writes it to
+    /// the console; stderr is not redirected, so its event never fires.
     /// </summary>
     public int StartCommandAndWaitForExit(string command, string arguments = "", string outputFilePath = "")
     {
@@ -500,6 +502,8 @@ public class ProcessManager
                     output = process.StandardOutput.ReadToEnd();
                     sw.WriteLine(output);
                 }
+            else
+                process.BeginOutputReadLine();
 
             process.WaitForExit();
 

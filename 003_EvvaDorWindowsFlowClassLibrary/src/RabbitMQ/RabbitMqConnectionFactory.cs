@@ -14,12 +14,15 @@ namespace EvvaDor.WindowsFlow.ClassLibrary.RabbitMQ
         public RabbitMqConnectionFactory(IConfiguration configuration)
         {
             Configuration = configuration;
+            // A missing host falls back to localhost, a bare host name takes the amqps scheme.
+            var host = configuration["RabbitMQ:Host"] ?? "localhost";
+            var brokerUri = new Uri(host.Contains("://") ? host : "amqps://" + host);
             ConnectionFactory = new ConnectionFactory
             {
-                HostName = new Uri(configuration["RabbitMQ:Host"]).Host ?? "localhost",
+                HostName = brokerUri.Host,
                 UserName = configuration["RabbitMQ:User"] ?? "guest",
                 Password = configuration["RabbitMQ:Password"] ?? "guest",
-                Port = new Uri(configuration["RabbitMQ:Host"]).Port,
+                Port = brokerUri.Port,
             };
 
             // TLS is always on; ServerName must equal the host so the certificate check matches

@@ -211,8 +211,16 @@ namespace EvvaDor.WindowsFlow.ClassLibrary.RobotAccounts
                 return false;
             }
 
-            var state = Utils.LoadFromJson<ProcessProgress>(progressPath).OverallStatus.State;
-            return state == EvvaDorTaskState.Completed || state == EvvaDorTaskState.Failed;
+            // A record that cannot be read (one being written, say) keeps the account as well.
+            try
+            {
+                var state = Utils.LoadFromJson<ProcessProgress>(progressPath).OverallStatus.State;
+                return state == EvvaDorTaskState.Completed || state == EvvaDorTaskState.Failed;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
         }
 
         /// <remarks>

@@ -117,6 +117,8 @@ public class HeartbeatPublisher
             return null;
         }
 
+        // The closed channel is released before it is replaced.
+        _channel?.Dispose();
         _channel = await _rabbitMq.CreateChannel(false);
         return _channel;
     }
