@@ -99,10 +99,9 @@ internal class Program
                 LoggingUtils.Log(robotLogPath, "[SCREEN RECORDER] Starting ScreenRecorder...");
                 
                 string screenExeLog = System.IO.Path.Combine(AppContext.BaseDirectory, "EvvaDor.WindowsFlow.ScreenRecorder.exe");
-                // The robot path is quoted because it may contain spaces; the other values are
-                // passed unquoted, so a login containing a space would split into extra arguments.
+                // The robot path, process id and login are quoted because they may contain spaces.
                 // Height comes before width here, matching the order received.
-                string screenArgs = $"\"{robotPath}\" {processId} {height} {width} {login}";
+                string screenArgs = $"\"{robotPath}\" \"{processId}\" {height} {width} \"{login}\"";
 
                 LoggingUtils.Log(robotLogPath, $"[SCREEN RECORDER] Path: {screenExeLog}");
                 LoggingUtils.Log(robotLogPath, $"[SCREEN RECORDER] Args: {screenArgs}");
@@ -128,7 +127,7 @@ internal class Program
             
             string runnerExeLog = System.IO.Path.Combine(AppContext.BaseDirectory, "EvvaDor.WindowsFlow.RobotRunner.exe");
             // The runner receives no screen size, only path, process id and login.
-            string runnerArgs = $"\"{robotPath}\" {processId} {login}";
+            string runnerArgs = $"\"{robotPath}\" \"{processId}\" \"{login}\"";
 
             LoggingUtils.Log(robotLogPath, $"[ROBOT RUNNER] Path: {runnerExeLog}");
             LoggingUtils.Log(robotLogPath, $"[ROBOT RUNNER] Args: {runnerArgs}");

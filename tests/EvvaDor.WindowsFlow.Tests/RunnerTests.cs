@@ -28,13 +28,16 @@ public class RunnerTests
         await using var platform = await Platform.ConnectAsync();
         var status = await platform.Listen("operatorType.status");
 
-        var starter = agent.Start(UserProcessRunner, robot.Path, robot.ProcessId, "600", "800", Robot.Account);
+        // A login with a space reaches the recorder and the runner whole.
+        var starter = agent.Start(UserProcessRunner, robot.Path, robot.ProcessId, "600", "800", "robot one");
 
         Assert.True(starter.WaitForExit(30_000));
         var log = File.ReadAllText(robot.File("EvvaDor_UserProcessRunnerLog.txt"));
         Assert.Contains("[SCREEN RECORDER] Started with PID", log);
         Assert.Contains("[ROBOT RUNNER] Started with PID", log);
         Eventually.True(() => robot.Result != null, 120, () => "no result.json");
+        Assert.Contains("(800x600, user robot one)", File.ReadAllText(robot.File("EvvaDor_ScreenRecorderLog.txt")));
+        Assert.Contains("Login: robot one\n", File.ReadAllText(robot.File("EvvaDor_RobotRunner_CRASH.txt")));
 
         Assert.Equal("SUCCESS", robot.Result!.Status);
         var progress = Progress(robot);
