@@ -33,6 +33,7 @@ public sealed class AttendedPanel : UserControl
     private string _lastProjectId = "";
     private string _lastRobotId = "";
     private bool _loadingEvvador;
+    private int _robotsRequest;
 
     private AttendedRunner? _runner;
     private CancellationTokenSource? _cancellation;
@@ -287,15 +288,17 @@ public sealed class AttendedPanel : UserControl
 
     private async Task LoadRobotsAsync()
     {
+        var request = ++_robotsRequest;
         _robots.Items.Clear();
         if (_projects.SelectedItem is not ProjectItem project) return;
         _lastProjectId = project.Project.Id;
         var publishedOnly = !_drafts.Checked;
         var robots = await EvvadorCallAsync("Wczytywanie automatyzacji Windows...",
             () => _evvador.GetWindowsRobotsAsync(project.Project.Id, publishedOnly));
-        // The user may pick another project while the request runs; a result for a project that is
-        // no longer selected is dropped so it cannot fill the list of the new one.
-        if (robots is null || _projects.SelectedItem != project) return;
+        // The user may pick another project, or load again, while the request runs; a result for a
+        // project that is no longer selected, or of an older load, is dropped so it cannot fill
+        // the list of the new one.
+        if (robots is null || _projects.SelectedItem != project || request != _robotsRequest) return;
 
         _loadingEvvador = true;
         _robots.Items.AddRange(robots.Cast<object>().ToArray());

@@ -345,6 +345,12 @@ public sealed class ExecutionFilesPanel : UserControl
         {
             return; // selection changed, signed out, or failed (the status line already says what happened)
         }
+        // A file whose size the listing did not give is measured once it is here.
+        if (new FileInfo(path).Length is var size and > MaxPreviewBytes)
+        {
+            ShowNote($"Plik ma {FormatSize(size)} - za dużo na podgląd.\n\nUżyj „Otwórz” albo „Otwórz za pomocą...”.");
+            return;
+        }
         try
         {
             if (isImage)

@@ -44,7 +44,8 @@ public static class JavaSetup
             .Where(dir => File.Exists(Path.Combine(dir, "bin", "java.exe")))
             .Select(dir => new JavaInstall(dir, File.Exists(Path.Combine(dir, AccessBridgeDll))))
             .OrderByDescending(java => java.HasAccessBridge)
-            .ThenByDescending(java => java.Name, StringComparer.OrdinalIgnoreCase)
+            // Numbers compare by value (update 111 is newer than update 91).
+            .ThenByDescending(java => System.Text.RegularExpressions.Regex.Replace(java.Name, @"\d+", number => number.Value.PadLeft(10, '0')), StringComparer.OrdinalIgnoreCase)
             .ToList();
     }
 

@@ -57,8 +57,9 @@ public static class LocalAccounts
         var accounts = new List<LocalAccount>();
         using var context = new PrincipalContext(ContextType.Machine);
         using var searcher = new PrincipalSearcher(new UserPrincipal(context));
+        using var principals = searcher.FindAll();
 
-        foreach (var principal in searcher.FindAll())
+        foreach (var principal in principals)
         {
             using (principal)
             {
