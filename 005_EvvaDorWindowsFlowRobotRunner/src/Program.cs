@@ -346,7 +346,7 @@ class Program
         Console.WriteLine();
 
         Console.WriteLine("=============================================================");
-        Console.WriteLine("  ROBOT RUNNER: " + (connectionResult && channel != null ? "READY" : "FAILED"));
+        Console.WriteLine("  ROBOT RUNNER: " + (connectionResult && (channel != null || installationSettings.DebugDisableRabbitMQ) ? "READY" : "FAILED"));
         Console.WriteLine("=============================================================");
         Console.WriteLine();
 
