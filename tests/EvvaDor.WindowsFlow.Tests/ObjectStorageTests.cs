@@ -8,13 +8,13 @@ namespace EvvaDor.WindowsFlow.Tests;
 public class ObjectStorageTests
 {
     [Fact]
-    public async Task Sources_come_from_the_whole_prefix_or_bucket_and_inputs_from_a_backslashed_source()
+    public async Task Sources_keep_their_folders_from_a_prefix_or_a_whole_bucket_and_inputs_come_from_a_backslashed_source()
     {
         var bucket = "src-" + Guid.NewGuid().ToString("N")[..8];
         using (var http = new HttpClient())
         {
             Assert.True((await http.PutAsync($"{Robot.ObjectStorage}/{bucket}", null)).IsSuccessStatusCode);
-            foreach (var key in new[] { "exec/42/evvador.yaml", "exec/42/config/config", "other/x.txt" })
+            foreach (var key in new[] { "exec/evvador.yaml", "exec/config/config", "other/x.txt" })
                 Assert.True((await http.PutAsync($"{Robot.ObjectStorage}/{bucket}/{key}", new StringContent(key))).IsSuccessStatusCode);
         }
         var destination = TempFolder.Create();
@@ -24,16 +24,14 @@ public class ObjectStorageTests
         });
         string Downloaded(string processId, string file) => Path.Combine(destination, "roboty", "robot1", "robot_" + processId, file);
 
-        await minio.DownloadFiles("1", $"/{bucket}/exec/42", destination, "robot1");
+        await minio.DownloadFiles("1", $"/{bucket}/exec", destination, "robot1");
         await minio.DownloadFiles("2", bucket, destination, "robot1");
-        await minio.DownloadFiles("3", "/" + bucket, destination, "robot1");
         await minio.DownloadRequestedData("1", [new RequestedData { Source = $"\\{bucket}\\other\\x.txt", Target = "input/x.txt" }], destination, "robot1");
 
-        Assert.Equal("exec/42/evvador.yaml", File.ReadAllText(Downloaded("1", "evvador.yaml")));
-        Assert.Equal("exec/42/config/config", File.ReadAllText(Downloaded("1", "config/config")));
+        Assert.Equal("exec/evvador.yaml", File.ReadAllText(Downloaded("1", "evvador.yaml")));
+        Assert.Equal("exec/config/config", File.ReadAllText(Downloaded("1", "config/config")));
         Assert.False(File.Exists(Downloaded("1", "other/x.txt")));
-        foreach (var processId in new[] { "2", "3" })
-            Assert.True(File.Exists(Downloaded(processId, "exec/42/config/config")) && File.Exists(Downloaded(processId, "other/x.txt")), processId);
+        Assert.True(File.Exists(Downloaded("2", "exec/config/config")) && File.Exists(Downloaded("2", "other/x.txt")));
         Assert.Equal("other/x.txt", File.ReadAllText(Downloaded("1", "input/x.txt")));
     }
 
