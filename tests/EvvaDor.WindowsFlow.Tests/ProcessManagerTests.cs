@@ -22,7 +22,7 @@ public class ProcessManagerTests
 
         Assert.Equal(0, Within(() => manager.StartProcess("/bin/sh", $"-c \"{Flood}\"")));
         Assert.Equal(0, Within(() => manager.StartCommandAndWaitForExit("/bin/sh", "-c \"head -c 300000 /dev/zero\"")));
-        Assert.Equal(0, Within(() => manager.StartCommandAndWaitForExitInnerCommand("/bin/sh", $"head -c 300000 /dev/zero >&2; echo done", "", log)));
+        Assert.Equal(0, Within(() => manager.StartCommandAndWaitForExitInnerCommand("/bin/sh", "head -c 300000 /dev/zero >&2; echo done", "", log)));
         Assert.Contains("done", File.ReadAllText(log));
     }
 }
