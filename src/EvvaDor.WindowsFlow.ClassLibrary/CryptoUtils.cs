@@ -66,9 +66,9 @@ namespace EvvaDor.WindowsFlow.ClassLibrary
             using (Aes aesAlg = Aes.Create())
             {
                 aesAlg.Key = key;
-                aesAlg.IV = iv; // ✅ Restore original IV
-                aesAlg.Mode = CipherMode.CBC;  // ✅ Ensure mode is set
-                aesAlg.Padding = PaddingMode.PKCS7; // ✅ Ensure padding is set
+                aesAlg.IV = iv; // Restore original IV
+                aesAlg.Mode = CipherMode.CBC;  // Ensure mode is set
+                aesAlg.Padding = PaddingMode.PKCS7; // Ensure padding is set
 
                 byte[] decryptedBytes;
                 using (ICryptoTransform decryptor = aesAlg.CreateDecryptor())
@@ -90,13 +90,13 @@ namespace EvvaDor.WindowsFlow.ClassLibrary
         /// </summary>
         public static string Cypher(string text)
         {
-            var keyBase64 = Convert.FromBase64String("27zpEBzHVVa28g06L/5HcvNC44bmk/Ut+ovMs5dE1Ok=");
-            return Convert.ToBase64String(CryptoUtils.Encrypt(text, keyBase64));
+            var key = Convert.FromBase64String("27zpEBzHVVa28g06L/5HcvNC44bmk/Ut+ovMs5dE1Ok=");
+            return Convert.ToBase64String(Encrypt(text, key));
         }
 
         public static string Decypher(string text) {
-            var keyBase64 = Convert.FromBase64String("27zpEBzHVVa28g06L/5HcvNC44bmk/Ut+ovMs5dE1Ok=");
-            return CryptoUtils.Decrypt(Convert.FromBase64String(text), keyBase64);
+            var key = Convert.FromBase64String("27zpEBzHVVa28g06L/5HcvNC44bmk/Ut+ovMs5dE1Ok=");
+            return Decrypt(Convert.FromBase64String(text), key);
         }
     }
 }

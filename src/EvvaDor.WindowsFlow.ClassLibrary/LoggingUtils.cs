@@ -35,7 +35,7 @@ namespace EvvaDor.WindowsFlow.ClassLibrary
         {
             if (logger == null)
             {
-                return; // No LogToLogger instance. Do not log.
+                return; // No logger instance. Do not log.
             }
 
             // A disabled level is skipped. LogLevel.None matches no case and writes nothing.
@@ -78,8 +78,7 @@ namespace EvvaDor.WindowsFlow.ClassLibrary
                     using StreamWriter writer = new StreamWriter(filePath, true);
                     // Uses the current culture's default date format, unlike the fixed format of
                     // execution.log.
-                    string logMessage = $"{DateTime.Now}: {text}";
-                    writer.WriteLine(logMessage);
+                    writer.WriteLine($"{DateTime.Now}: {text}");
                 }
             }
             catch (Exception ex)

@@ -11,8 +11,8 @@ public class PathUtils
     public static string GetRelativePath(string fromPath, string toPath)
     {
         // Normalize paths to handle variations in directory separators
-        fromPath = System.IO.Path.GetFullPath(fromPath);
-        toPath = System.IO.Path.GetFullPath(toPath);
+        fromPath = Path.GetFullPath(fromPath);
+        toPath = Path.GetFullPath(toPath);
 
         Uri fromUri = new Uri(fromPath);
         Uri toUri = new Uri(toPath);
@@ -22,6 +22,6 @@ public class PathUtils
         string relativePath = Uri.UnescapeDataString(relativeUri.ToString());
 
         // Convert to platform-specific path separators
-        return relativePath.Replace('/', System.IO.Path.DirectorySeparatorChar);
+        return relativePath.Replace('/', Path.DirectorySeparatorChar);
     }
 }

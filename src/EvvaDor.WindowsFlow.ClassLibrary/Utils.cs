@@ -40,7 +40,7 @@ public static class Utils
     #region Exit Windows Option [Win8, Win8.1, Win10]
 
     // Reference: https://msdn.microsoft.com/en-us/library/windows/desktop/aa376868(v=vs.85).aspx
-    // Dlldataex http://www.pinvoke.net/default.aspx/user32.ExitWindowsEx
+    // See also http://www.pinvoke.net/default.aspx/user32.ExitWindowsEx
 
     [Flags]
     public enum ExitWindows : uint
@@ -159,9 +159,7 @@ public static class Utils
             Converters = { new JsonStringEnumConverter() }
         };
 
-        T? result = JsonSerializer.Deserialize<T>(json, options);
-
-        return result;
+        return JsonSerializer.Deserialize<T>(json, options);
     }
 
     public static string SerializeToJson<T>(T objectToSerialize)
@@ -175,7 +173,7 @@ public static class Utils
         return JsonSerializer.Serialize(objectToSerialize, options);
     }
 
-    public static void SaveToJson<T>(T processProgress, string filePath)
+    public static void SaveToJson<T>(T objectToSave, string filePath)
     {
         JsonSerializerOptions options = new JsonSerializerOptions
         {
@@ -185,7 +183,7 @@ public static class Utils
 
         try
         {
-            string jsonString = JsonSerializer.Serialize(processProgress, options);
+            string jsonString = JsonSerializer.Serialize(objectToSave, options);
             var directoryPath = Path.GetDirectoryName(filePath);
             if (!Path.Exists(directoryPath))
             {
@@ -297,10 +295,6 @@ public static class Utils
         {
             LoggingUtils.Log(Path.Combine(AppContext.BaseDirectory, "EvvaDor_UtilsLog.txt"), $"No process with ID {processId} is currently running.", logLevel: LogLevel.Error);
         }
-        catch (Exception)
-        {
-            throw;
-        }
     }
 
     public static string TempTaskObjectPath(string processId)
@@ -339,12 +333,12 @@ public static class Utils
 
     public static async Task ProcessMessage(ILogger logger, object message)
     {
-        string jsonMessage = System.Text.Json.JsonSerializer.Serialize(message);
+        string jsonMessage = JsonSerializer.Serialize(message);
 
         await ProcessMessage(logger, jsonMessage);
     }
 
-    /// <summary>True when this instance is already executing the given test.</summary>
+    /// <summary>True when this instance is already executing the given task.</summary>
     public static bool IsBeingProcessed(string processId) => _tasksBeingProcessed.ContainsKey(processId);
 
     /// <summary>

@@ -213,7 +213,7 @@ namespace EvvaDor.WindowsFlow.ClassLibrary.AMQ
                     message.Properties.SetString("operatorType", "windows");
 
                     producer.Send(message);
-                    Console.WriteLine($"Heartbeat sent at: {DateTime.Now.ToString()}");
+                    Console.WriteLine($"Heartbeat sent at: {DateTime.Now}");
                     return true;
                 }
             }

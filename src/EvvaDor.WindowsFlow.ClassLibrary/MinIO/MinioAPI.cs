@@ -369,9 +369,8 @@ namespace EvvaDor.WindowsFlow.ClassLibrary.MinIO
 
                 var files = Directory.GetFiles(sourceDirectory, filter, searchOption);
 
-                foreach (var file in files)
+                foreach (var sourceFilePath in files)
                 {
-                    string sourceFilePath = file;
                     string relativeToSource = Path.GetRelativePath(sourceDirectory, sourceFilePath);
                     string destinationFilePath = Path.Combine(destinationPath, relativeToSource).Replace("\\", "/");
 
@@ -407,9 +406,7 @@ namespace EvvaDor.WindowsFlow.ClassLibrary.MinIO
             {
                 string[] segments = source.Split('/');
 
-                string firstSegment = segments[1];
-
-                return firstSegment;
+                return segments[1];
             }
             else
             {
@@ -425,8 +422,7 @@ namespace EvvaDor.WindowsFlow.ClassLibrary.MinIO
             {
                 int secondSlashIndex = source.IndexOf("/", 1);
 
-                string result = source.Substring(secondSlashIndex + 1);
-                return result;
+                return source.Substring(secondSlashIndex + 1);
             }
             else
             {

@@ -1,14 +1,11 @@
 namespace EvvaDor.WindowsFlow.ClassLibrary.Model;
 
 /// <summary>
-/// Lifecycle of a single script execution, in order.
+/// Lifecycle of a single script execution, in order. Stages are declared in execution order, so
+/// comparing values compares progress through the run.
 /// </summary>
 public enum ProcessStage
 {
-    /// <summary>
-    /// Stages are declared in execution order, so comparing values compares progress through the
-    /// run.
-    /// </summary>
     Accepted,                // task parsed and validated, handed to a worker
     WaitingForSlot,          // waiting for a free slot
     PreparingRuntime,        // preparing the runtime

@@ -1,13 +1,10 @@
 namespace EvvaDor.WindowsFlow.ClassLibrary.Model;
 
 /// <summary>
-/// Outcome of a single task execution.
+/// Outcome of a single task execution. InProgress is the only non-final status; the rest end a task.
 /// </summary>
 public enum TaskObjectStatus
 {
-    /// <summary>
-    /// InProgress is the only non-final status; the rest end a task.
-    /// </summary>
     InProgress,    // Execution is still in progress
     Success,       // Robot run completed with a successful result
     Failed,        // Failure reported by the robot

@@ -167,8 +167,8 @@ public sealed class EnvironmentCache
         if (cloneError is not null)
         {
             Log("Clone unusable (" + cloneError + ") - removing conda-meta so the regular build can take over", LogLevel.Warning);
-            // Without conda-meta, the next run no longer sees a conda environment at line 99 and
-            // will rebuild normally.
+            // Without conda-meta, the next run no longer sees a conda environment at the start of
+            // Prepare and will rebuild normally.
             TryDelete(Path.Combine(robotDirectory, "conda-meta"));
             return EnvironmentCacheResult.NotUsed(cloneError);
         }

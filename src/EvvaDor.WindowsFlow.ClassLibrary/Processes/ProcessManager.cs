@@ -57,7 +57,6 @@ public class ProcessManager
                 WindowStyle = ProcessWindowStyle.Normal
             }
         };
-        process.StartInfo.RedirectStandardInput = true;
         process.Start();
         process.WaitForExit();
         return process.ExitCode;
@@ -448,7 +447,7 @@ public class ProcessManager
                 if (sw.BaseStream.CanWrite)
                 {
                     // Quoted because the tools path may contain spaces.
-                    sw.WriteLine(string.Format("\"" + Path.Combine(Utils.ToolsPath, "RefreshEnv.cmd") + "\""));
+                    sw.WriteLine("\"" + Path.Combine(Utils.ToolsPath, "RefreshEnv.cmd") + "\"");
                     sw.WriteLine(innerCommand);
                     // "exit" ends the shell; without it ReadToEnd never sees EOF and the call
                     // hangs.
@@ -497,10 +496,7 @@ public class ProcessManager
             if (!string.IsNullOrEmpty(outputFilePath))
                 using (var sw = new StreamWriter(outputFilePath))
                 {
-                    string output;
-
-                    output = process.StandardOutput.ReadToEnd();
-                    sw.WriteLine(output);
+                    sw.WriteLine(process.StandardOutput.ReadToEnd());
                 }
             else
                 process.BeginOutputReadLine();
@@ -564,7 +560,6 @@ public class ProcessManager
             }
         };
 
-        process.StartInfo.RedirectStandardInput = true;
         process.Start();
 
         if (exitedHandler != null)
@@ -597,7 +592,6 @@ public class ProcessManager
             }
         };
 
-        process.StartInfo.RedirectStandardInput = true;
         process.Start();
 
         if (exitedHandler != null)

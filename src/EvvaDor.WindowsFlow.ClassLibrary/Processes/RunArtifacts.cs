@@ -47,17 +47,17 @@ public static class RunArtifacts
         // The recorder is stopped before its files are listed, so the last segment is flushed and
         // included.
         log($"[CLEANUP] Screen recording: {ScreenRecording.Stop(robotPath)}", LogLevel.Information);
-        var recorder = ScreenRecording.VideoFiles(robotPath, processId);
-        if (recorder.Count == 0)
+        var videoFiles = ScreenRecording.VideoFiles(robotPath, processId);
+        if (videoFiles.Count == 0)
             log("[CLEANUP] No screen recording video to upload (see EvvaDor_ScreenRecorderLog.txt for why)", LogLevel.Information);
-        foreach (var file in recorder)
+        foreach (var file in videoFiles)
         {
             log($"[CLEANUP] Uploading screen recording video: {file} ({new FileInfo(file).Length / 1024} KB)", LogLevel.Information);
             allUploaded &= await minioAPI.UploadFile(file,
                 Path.Combine(bucket, "output", "video", Path.GetFileName(file)), "video/x-msvideo");
         }
 
-        if (recorder.Count > 0)
+        if (videoFiles.Count > 0)
             log("[CLEANUP] Screen recording video uploaded successfully", LogLevel.Information);
 
         if (externalLogsSince is { } since)

@@ -22,7 +22,7 @@ namespace EvvaDor.WindowsFlow.ClassLibrary.RabbitMQ
                 return $"all {capacity} slot(s) busy";
             }
 
-            // Another RDP session on this PC would kick the one a running performance scripts into, so a task lands near another only when a licence is still free.
+            // Another RDP session on this PC would push out the session a running robot works in, so a task lands beside another only when a licence is still free.
             if (activeRdpSessions >= rdsLicences)
             {
                 return $"no free RDS licence ({activeRdpSessions}/{rdsLicences} in use)";
@@ -44,7 +44,7 @@ namespace EvvaDor.WindowsFlow.ClassLibrary.RabbitMQ
                 return $"robot user '{robotLogin}' is already running a task on this machine";
             }
 
-            // Opening a session under the account a running performance uses would end it, so a task of the same account stands until that one is finished.
+            // Opening a session under the account a running robot uses would end its session, so a task of the same account waits until that one is finished.
             if (loginHasSession)
             {
                 return $"robot user '{robotLogin}' already has an RDP session";

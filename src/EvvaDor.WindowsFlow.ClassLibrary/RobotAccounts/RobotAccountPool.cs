@@ -191,7 +191,7 @@ namespace EvvaDor.WindowsFlow.ClassLibrary.RobotAccounts
                 }
                 catch
                 {
-                    // One unreadable file does not decide the draw: the other tasks still reserve theirs.
+                    // One unreadable file does not decide the choice: the other tasks still reserve theirs.
                 }
             }
 
@@ -199,7 +199,7 @@ namespace EvvaDor.WindowsFlow.ClassLibrary.RobotAccounts
         }
 
         /// <remarks>
-        /// The task's own record of its standing: finished once its overall state is completed or failed.
+        /// The task's own record of its progress: finished once its overall state is completed or failed.
         /// </remarks>
         private static bool IsFinished(string robotPath, string processId)
         {

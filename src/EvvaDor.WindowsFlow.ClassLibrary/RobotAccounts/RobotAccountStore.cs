@@ -11,7 +11,7 @@ using System.Text.Json;
 namespace EvvaDor.WindowsFlow.ClassLibrary.RobotAccounts
 {
     /// <summary>
-    /// The passwords of the robot accounts one RDS server can run performances under.
+    /// The passwords of the robot accounts one RDS server can run robots under.
     ///
     /// Stored under ProgramData, protected with DPAPI in its LocalMachine scope so that it can be read from any session on the machine,
     /// and restricted to the machine's own account and the administrators. The entropy below separates this file from anything else DPAPI protects on the machine.
@@ -30,7 +30,7 @@ namespace EvvaDor.WindowsFlow.ClassLibrary.RobotAccounts
         /// <summary>The logins that have a password stored, sorted case-insensitively.</summary>
         public IReadOnlyList<string> Logins => _passwords.Keys.OrderBy(k => k, StringComparer.OrdinalIgnoreCase).ToList();
 
-        /// <summary>Whether no password is stored - the whole server then runs performances under login and password the task brings.</summary>
+        /// <summary>Whether no password is stored - the whole server then runs robots under the login and password the task brings.</summary>
         public bool IsEmpty => _passwords.Count == 0;
 
         /// <summary>

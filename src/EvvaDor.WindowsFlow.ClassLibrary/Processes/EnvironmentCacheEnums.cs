@@ -10,13 +10,11 @@ public enum EnvironmentKind
 }
 
 /// <summary>
-/// What the environment-cache step decided for a task.
+/// What the environment-cache step decided for a task. Each outcome is final for the environment
+/// step of one task.
 /// </summary>
 public enum EnvironmentCacheOutcome
 {
-    /// <summary>
-    /// Each outcome is final for the environment step of one task.
-    /// </summary>
     Used,       // built from a cached environment
     NotUsed,    // cache miss or cache unavailable
     /// <summary>
