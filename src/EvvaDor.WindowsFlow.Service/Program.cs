@@ -15,7 +15,7 @@ internal class Program
             // Any argument containing "nstall" sends the run down the install/uninstall path and
             // it returns without hosting; if args[0] matches neither "/Install" prefix nor exact
             // "/Uninstall", nothing runs.
-            if (args.ToList().Any(x => x.Contains("nstall")))
+            if (args.Any(x => x.Contains("nstall")))
             {
                 try
                 {
@@ -42,11 +42,11 @@ internal class Program
 
                         // CliWrap throws on a non-zero sc exit code, so a failed create skips the
                         // start. The image path is quoted, so a folder with spaces names one program.
-                        var createServiceCmd = await Cli.Wrap("sc")
+                        await Cli.Wrap("sc")
                             .WithArguments(new[] { "create", "EvvaDor WindowsFlow Service", "binPath=", $"\"{filePath}\"", "start=", "auto" })
                             .ExecuteAsync();
 
-                        var startServiceCmd = await Cli.Wrap("sc")
+                        await Cli.Wrap("sc")
                             .WithArguments(new[] { "start", "EvvaDor WindowsFlow Service" })
                             .ExecuteAsync();
                     }
@@ -55,12 +55,12 @@ internal class Program
                     {
                         // Stop precedes delete; a failed stop (for example the service is not
                         // running) does not skip delete.
-                        var stopServiceCmd = await Cli.Wrap("sc")
+                        await Cli.Wrap("sc")
                             .WithArguments(new[] { "stop", "EvvaDor WindowsFlow Service" })
                             .WithValidation(CommandResultValidation.None)
                             .ExecuteAsync();
 
-                        var deleteServiceCmd = await Cli.Wrap("sc")
+                        await Cli.Wrap("sc")
                             .WithArguments(new[] { "delete", "EvvaDor WindowsFlow Service" })
                             .ExecuteAsync();
                     }

@@ -2,6 +2,7 @@ using RabbitMQ.Client;
 using EvvaDor.WindowsFlow.ClassLibrary;
 using EvvaDor.WindowsFlow.ClassLibrary.Model;
 using EvvaDor.WindowsFlow.ClassLibrary.RabbitMQ;
+using EvvaDor.WindowsFlow.ClassLibrary.Telemetry;
 
 namespace EvvaDor.WindowsFlow.Service
 {
@@ -10,26 +11,23 @@ namespace EvvaDor.WindowsFlow.Service
         private ILogger<WindowsBackgroundService> _logger;
         private RabbitMqObject _rabbitMQ;
         private IChannel _channel;
-        private string sourceQueue;
-        private EvvaDor.WindowsFlow.ClassLibrary.Telemetry.HeartbeatPublisher _heartbeatPublisher;
+        private HeartbeatPublisher _heartbeatPublisher;
 
         public WindowsBackgroundService(ILogger<WindowsBackgroundService> logger)
         {
             _logger = logger;
-            // This value is assigned here but not read anywhere in this class.
-            sourceQueue = "tasks";
         }
 
         protected override async Task ExecuteAsync(CancellationToken stoppingToken)
         {
             string logFilePath = Path.Combine(AppContext.BaseDirectory, "EvvaDor_ServiceLog.txt");
-            string settingsFilePath = Path.Combine(ClassLibrary.Utils.ToolsPath, "Settings.json");
+            string settingsFilePath = Path.Combine(Utils.ToolsPath, "Settings.json");
 
             // DIAGNOSTIC LOGGING - Write directly to file to bypass any logging configuration issues
-            ClassLibrary.LoggingUtils.Log(logFilePath, "=============================================================", _logger, LogLevel.Information);
-            ClassLibrary.LoggingUtils.Log(logFilePath, "  EVVADOR AGENT SERVICE - STARTUP DIAGNOSTICS", _logger, LogLevel.Information);
-            ClassLibrary.LoggingUtils.Log(logFilePath, "=============================================================", _logger, LogLevel.Information);
-            ClassLibrary.LoggingUtils.Log(logFilePath, "", _logger, LogLevel.Information);
+            LoggingUtils.Log(logFilePath, "=============================================================", _logger, LogLevel.Information);
+            LoggingUtils.Log(logFilePath, "  EVVADOR AGENT SERVICE - STARTUP DIAGNOSTICS", _logger, LogLevel.Information);
+            LoggingUtils.Log(logFilePath, "=============================================================", _logger, LogLevel.Information);
+            LoggingUtils.Log(logFilePath, "", _logger, LogLevel.Information);
             _logger.LogInformation("=============================================================");
             _logger.LogInformation("  EVVADOR AGENT SERVICE - STARTUP DIAGNOSTICS");
             _logger.LogInformation("=============================================================");
@@ -55,12 +53,12 @@ namespace EvvaDor.WindowsFlow.Service
             IConfigurationRoot configuration;
             try
             {
-                settings = EvvaDor.WindowsFlow.ClassLibrary.Utils.InstallationSettings;
-                ClassLibrary.LoggingUtils.Log(logFilePath, "3. CONFIGURATION LOADED SUCCESSFULLY", _logger, LogLevel.Information);
-                ClassLibrary.LoggingUtils.Log(logFilePath, "   Broker URL: " + settings.BrokerConsoleUrl, _logger, LogLevel.Information);
-                ClassLibrary.LoggingUtils.Log(logFilePath, "   Broker Login: " + settings.BrokerConsoleLogin, _logger, LogLevel.Information);
-                ClassLibrary.LoggingUtils.Log(logFilePath, "   RDS Licenses: " + settings.NumberOfLicensesRDS, _logger, LogLevel.Information);
-                ClassLibrary.LoggingUtils.Log(logFilePath, "   Destination Folder: " + settings.DestinationFolder, _logger, LogLevel.Information);
+                settings = Utils.InstallationSettings;
+                LoggingUtils.Log(logFilePath, "3. CONFIGURATION LOADED SUCCESSFULLY", _logger, LogLevel.Information);
+                LoggingUtils.Log(logFilePath, "   Broker URL: " + settings.BrokerConsoleUrl, _logger, LogLevel.Information);
+                LoggingUtils.Log(logFilePath, "   Broker Login: " + settings.BrokerConsoleLogin, _logger, LogLevel.Information);
+                LoggingUtils.Log(logFilePath, "   RDS Licenses: " + settings.NumberOfLicensesRDS, _logger, LogLevel.Information);
+                LoggingUtils.Log(logFilePath, "   Destination Folder: " + settings.DestinationFolder, _logger, LogLevel.Information);
 
                 _logger.LogInformation("3. CONFIGURATION LOADED:");
                 _logger.LogInformation("   Broker URL: {BrokerUrl}", settings.BrokerConsoleUrl);
@@ -76,7 +74,7 @@ namespace EvvaDor.WindowsFlow.Service
             {
                 _logger.LogError("ERROR: Failed to load configuration: {Error}", ex.Message);
                 _logger.LogError("Please ensure Settings.json exists at: {Path}", settingsFilePath);
-                ClassLibrary.LoggingUtils.Log(logFilePath, "FATAL: Configuration load failed: " + ex.Message, _logger, LogLevel.Error);
+                LoggingUtils.Log(logFilePath, "FATAL: Configuration load failed: " + ex.Message, _logger, LogLevel.Error);
                 // Rethrowing here escapes ExecuteAsync, because the broad catch that calls
                 // Environment.Exit covers only the connection block. How the host reacts then
                 // depends on its BackgroundService exception behaviour.
@@ -87,8 +85,8 @@ namespace EvvaDor.WindowsFlow.Service
             // until one is saved - no restart needed.
             if (string.IsNullOrWhiteSpace(settings.BrokerConsoleUrl))
             {
-                ClassLibrary.LoggingUtils.Log(logFilePath, "WAITING FOR CONFIGURATION: no evvador instance (brokerconsoleurl) in Tools\\Settings.json.", _logger, LogLevel.Warning);
-                ClassLibrary.LoggingUtils.Log(logFilePath, "   Open 'Evvador Agent' from the Start menu and save the instance. Checking every 30 s.", _logger, LogLevel.Warning);
+                LoggingUtils.Log(logFilePath, "WAITING FOR CONFIGURATION: no evvador instance (brokerconsoleurl) in Tools\\Settings.json.", _logger, LogLevel.Warning);
+                LoggingUtils.Log(logFilePath, "   Open 'Evvador Agent' from the Start menu and save the instance. Checking every 30 s.", _logger, LogLevel.Warning);
                 try
                 {
                     // The loop exits only when the reloaded file has a non-blank broker URL. Each
@@ -97,8 +95,8 @@ namespace EvvaDor.WindowsFlow.Service
                     while (string.IsNullOrWhiteSpace(settings.BrokerConsoleUrl))
                     {
                         await Task.Delay(TimeSpan.FromSeconds(30), stoppingToken);
-                        EvvaDor.WindowsFlow.ClassLibrary.Utils.ReloadInstallationSettings();
-                        settings = EvvaDor.WindowsFlow.ClassLibrary.Utils.InstallationSettings;
+                        Utils.ReloadInstallationSettings();
+                        settings = Utils.InstallationSettings;
                     }
                 }
                 catch (OperationCanceledException)
@@ -108,7 +106,7 @@ namespace EvvaDor.WindowsFlow.Service
                     // null and skips cleanup.
                     return;
                 }
-                ClassLibrary.LoggingUtils.Log(logFilePath, "CONFIGURATION FOUND: broker " + settings.BrokerConsoleUrl, _logger, LogLevel.Information);
+                LoggingUtils.Log(logFilePath, "CONFIGURATION FOUND: broker " + settings.BrokerConsoleUrl, _logger, LogLevel.Information);
             }
 
             var configSettings = new Dictionary<string, string>
@@ -135,15 +133,15 @@ namespace EvvaDor.WindowsFlow.Service
                 if (result)
                 {
                     _logger.LogInformation("   Status: SUCCESS - Connected to RabbitMQ");
-                    ClassLibrary.LoggingUtils.Log(logFilePath, "4. RABBITMQ CONNECTION: SUCCESS", _logger, LogLevel.Information);
-                    ClassLibrary.LoggingUtils.Log(logFilePath, "   Connected to: " + settings.BrokerConsoleUrl, _logger, LogLevel.Information);
+                    LoggingUtils.Log(logFilePath, "4. RABBITMQ CONNECTION: SUCCESS", _logger, LogLevel.Information);
+                    LoggingUtils.Log(logFilePath, "   Connected to: " + settings.BrokerConsoleUrl, _logger, LogLevel.Information);
                 }
                 else
                 {
                     _logger.LogError("   Status: FAILED - Could not connect to RabbitMQ");
                     _logger.LogError("   Check: Network connectivity, broker URL, credentials");
-                    ClassLibrary.LoggingUtils.Log(logFilePath, "4. RABBITMQ CONNECTION: FAILED", _logger, LogLevel.Error);
-                    ClassLibrary.LoggingUtils.Log(logFilePath, "   Failed to connect to: " + settings.BrokerConsoleUrl, _logger, LogLevel.Error);
+                    LoggingUtils.Log(logFilePath, "4. RABBITMQ CONNECTION: FAILED", _logger, LogLevel.Error);
+                    LoggingUtils.Log(logFilePath, "   Failed to connect to: " + settings.BrokerConsoleUrl, _logger, LogLevel.Error);
                 }
                 _logger.LogInformation("");
 
@@ -160,13 +158,13 @@ namespace EvvaDor.WindowsFlow.Service
                     if (result)
                     {
                         _logger.LogInformation("   Channel: CREATED and OPEN");
-                        ClassLibrary.LoggingUtils.Log(logFilePath, "5. RABBITMQ CHANNEL: CREATED and OPEN", _logger, LogLevel.Information);
-                        ClassLibrary.LoggingUtils.Log(logFilePath, "   Status publisher: READY (task status will be reported to the platform)", _logger, LogLevel.Information);
+                        LoggingUtils.Log(logFilePath, "5. RABBITMQ CHANNEL: CREATED and OPEN", _logger, LogLevel.Information);
+                        LoggingUtils.Log(logFilePath, "   Status publisher: READY (task status will be reported to the platform)", _logger, LogLevel.Information);
                     }
                     else
                     {
                         _logger.LogError("   Channel: FAILED to create or open");
-                        ClassLibrary.LoggingUtils.Log(logFilePath, "5. RABBITMQ CHANNEL: FAILED to create or open", _logger, LogLevel.Error);
+                        LoggingUtils.Log(logFilePath, "5. RABBITMQ CHANNEL: FAILED to create or open", _logger, LogLevel.Error);
                     }
                     _logger.LogInformation("");
 
@@ -175,18 +173,18 @@ namespace EvvaDor.WindowsFlow.Service
                     // The queue name is derived from the operator id that OperatorIdentity
                     // resolves from the settings. StartTaskIntake below is given the same id, so
                     // the logged name matches the queue that is consumed.
-                    _logger.LogInformation("   Queue Name: {Queue}", RabbitMqConstants.OperatorQueue(EvvaDor.WindowsFlow.ClassLibrary.Telemetry.OperatorIdentity.ResolveId(settings)));
+                    _logger.LogInformation("   Queue Name: {Queue}", RabbitMqConstants.OperatorQueue(OperatorIdentity.ResolveId(settings)));
                     _logger.LogInformation("");
 
                     _logger.LogInformation("6. RABBITMQ TASK INTAKE:");
                     _logger.LogInformation("   Capacity: {Capacity} task(s) at a time", settings.NumberOfLicensesRDS);
-                    ClassLibrary.LoggingUtils.Log(logFilePath, "6. RABBITMQ TASK INTAKE: capacity " + settings.NumberOfLicensesRDS + " task(s) at a time", _logger, LogLevel.Information);
+                    LoggingUtils.Log(logFilePath, "6. RABBITMQ TASK INTAKE: capacity " + settings.NumberOfLicensesRDS + " task(s) at a time", _logger, LogLevel.Information);
 
                     // NumberOfLicensesRDS is passed as the intake capacity: the number of tasks
                     // taken from the operator queue at a time.
-                    await _rabbitMQ.StartTaskIntake(settings.NumberOfLicensesRDS, EvvaDor.WindowsFlow.ClassLibrary.Telemetry.OperatorIdentity.ResolveId(settings));
+                    await _rabbitMQ.StartTaskIntake(settings.NumberOfLicensesRDS, OperatorIdentity.ResolveId(settings));
                     _logger.LogInformation("   Task intake: STARTED");
-                    ClassLibrary.LoggingUtils.Log(logFilePath, "   Task intake: STARTED", _logger, LogLevel.Information);
+                    LoggingUtils.Log(logFilePath, "   Task intake: STARTED", _logger, LogLevel.Information);
                     _logger.LogInformation("");
                 }
 
@@ -202,24 +200,24 @@ namespace EvvaDor.WindowsFlow.Service
                 if (result)
                 {
                     _logger.LogInformation("  STARTUP: SUCCESS - Service is ready to process tasks");
-                    ClassLibrary.LoggingUtils.Log(logFilePath, "=============================================================", _logger, LogLevel.Information);
-                    ClassLibrary.LoggingUtils.Log(logFilePath, "  STARTUP: SUCCESS - Service is ready to process tasks", _logger, LogLevel.Information);
-                    ClassLibrary.LoggingUtils.Log(logFilePath, "=============================================================", _logger, LogLevel.Information);
+                    LoggingUtils.Log(logFilePath, "=============================================================", _logger, LogLevel.Information);
+                    LoggingUtils.Log(logFilePath, "  STARTUP: SUCCESS - Service is ready to process tasks", _logger, LogLevel.Information);
+                    LoggingUtils.Log(logFilePath, "=============================================================", _logger, LogLevel.Information);
                 }
                 else
                 {
                     _logger.LogError("  STARTUP: FAILED - Service cannot connect to RabbitMQ");
                     _logger.LogError("  The service will keep trying to reconnect...");
-                    ClassLibrary.LoggingUtils.Log(logFilePath, "=============================================================", _logger, LogLevel.Error);
-                    ClassLibrary.LoggingUtils.Log(logFilePath, "  STARTUP: FAILED - Service cannot connect to RabbitMQ", _logger, LogLevel.Error);
-                    ClassLibrary.LoggingUtils.Log(logFilePath, "  The service will keep trying to reconnect...", _logger, LogLevel.Information);
-                    ClassLibrary.LoggingUtils.Log(logFilePath, "=============================================================", _logger, LogLevel.Error);
+                    LoggingUtils.Log(logFilePath, "=============================================================", _logger, LogLevel.Error);
+                    LoggingUtils.Log(logFilePath, "  STARTUP: FAILED - Service cannot connect to RabbitMQ", _logger, LogLevel.Error);
+                    LoggingUtils.Log(logFilePath, "  The service will keep trying to reconnect...", _logger, LogLevel.Information);
+                    LoggingUtils.Log(logFilePath, "=============================================================", _logger, LogLevel.Error);
                 }
                 _logger.LogInformation("=============================================================");
                 _logger.LogInformation("");
 
                 // Set the static StatusPublisher so Utils can access it for error reporting
-                EvvaDor.WindowsFlow.ClassLibrary.Utils.StatusPublisher = new EvvaDor.WindowsFlow.ClassLibrary.RabbitMQ.StatusPublisher(_rabbitMQ);
+                Utils.StatusPublisher = new StatusPublisher(_rabbitMQ);
 
                 // Operator telemetry (heartbeat + capacity report)
                 StartHeartbeatLoop(settings, logFilePath, stoppingToken);
@@ -230,7 +228,7 @@ namespace EvvaDor.WindowsFlow.Service
                     if (_logger.IsEnabled(LogLevel.Information))
                     {
                         _logger.LogInformation("Worker running at: {time}", DateTimeOffset.Now);
-                        ClassLibrary.LoggingUtils.Log(logFilePath, $"[HEARTBEAT] Worker running at: {DateTimeOffset.Now}", _logger, LogLevel.Information);
+                        LoggingUtils.Log(logFilePath, $"[HEARTBEAT] Worker running at: {DateTimeOffset.Now}", _logger, LogLevel.Information);
                     }
 
                     // The health check reads only the connection, not the channel. A missing
@@ -241,7 +239,7 @@ namespace EvvaDor.WindowsFlow.Service
                     // RECONNECTION LOGIC: If connection is lost, attempt to reconnect
                     if (!result)
                     {
-                        ClassLibrary.LoggingUtils.Log(logFilePath, "[RECONNECT] RabbitMQ connection lost. Attempting to reconnect...", _logger, LogLevel.Warning);
+                        LoggingUtils.Log(logFilePath, "[RECONNECT] RabbitMQ connection lost. Attempting to reconnect...", _logger, LogLevel.Warning);
                         // reestablish: true tells RabbitMqObject that a connection has existed
                         // before. The settings captured at startup are reused, so broker address
                         // and credentials saved after startup take effect only after a service
@@ -250,23 +248,23 @@ namespace EvvaDor.WindowsFlow.Service
                         
                         if (result)
                         {
-                            ClassLibrary.LoggingUtils.Log(logFilePath, "[RECONNECT] Successfully reconnected to RabbitMQ", _logger, LogLevel.Information);
+                            LoggingUtils.Log(logFilePath, "[RECONNECT] Successfully reconnected to RabbitMQ", _logger, LogLevel.Information);
                             
                             // Re-create channel after reconnection
                             _channel = await _rabbitMQ.CreateChannel();
                             result = _channel != null && _channel.IsOpen;
                             if (result)
                             {
-                                ClassLibrary.LoggingUtils.Log(logFilePath, "[RECONNECT] Channel recreated successfully", _logger, LogLevel.Information);
+                                LoggingUtils.Log(logFilePath, "[RECONNECT] Channel recreated successfully", _logger, LogLevel.Information);
                             }
                             
                             // Restart task intake with current capacity
-                            await _rabbitMQ.StartTaskIntake(settings.NumberOfLicensesRDS, EvvaDor.WindowsFlow.ClassLibrary.Telemetry.OperatorIdentity.ResolveId(settings));
-                            ClassLibrary.LoggingUtils.Log(logFilePath, "[RECONNECT] Task intake restarted", _logger, LogLevel.Information);
+                            await _rabbitMQ.StartTaskIntake(settings.NumberOfLicensesRDS, OperatorIdentity.ResolveId(settings));
+                            LoggingUtils.Log(logFilePath, "[RECONNECT] Task intake restarted", _logger, LogLevel.Information);
                         }
                         else
                         {
-                            ClassLibrary.LoggingUtils.Log(logFilePath, "[RECONNECT] Failed to reconnect to RabbitMQ. Will retry in 1 minute.", _logger, LogLevel.Error);
+                            LoggingUtils.Log(logFilePath, "[RECONNECT] Failed to reconnect to RabbitMQ. Will retry in 1 minute.", _logger, LogLevel.Error);
                         }
                     }
                     
@@ -279,40 +277,40 @@ namespace EvvaDor.WindowsFlow.Service
                         await TaskWatchdog.Enforce(_logger);
 
                         // Read and process temporary TaskObjects
-                        string[] tempFiles = ClassLibrary.Utils.GetTempTaskObjects();
+                        string[] tempFiles = Utils.GetTempTaskObjects();
                         if (tempFiles.Length > 0)
                         {
-                            ClassLibrary.LoggingUtils.Log(logFilePath, $"[TASK PROCESSING] Found {tempFiles.Length} temporary task object(s) to process", _logger, LogLevel.Information);
+                            LoggingUtils.Log(logFilePath, $"[TASK PROCESSING] Found {tempFiles.Length} temporary task object(s) to process", _logger, LogLevel.Information);
                         }
 
-                        foreach (var tempTaskObjecPath in tempFiles)
+                        foreach (var tempTaskObjectPath in tempFiles)
                         {
                             // A file whose task has already finished is removed or skipped here
                             // and never passed to ProcessMessage again. This keeps a file left
                             // over from an earlier cycle or an earlier run from being processed
                             // twice.
-                            if (ClassLibrary.Utils.TryCleanupFinishedTask(tempTaskObjecPath, _logger))
+                            if (Utils.TryCleanupFinishedTask(tempTaskObjectPath, _logger))
                             {
-                                ClassLibrary.LoggingUtils.Log(logFilePath, "[TASK PROCESSING] Skipping finished task: " + Path.GetFileName(tempTaskObjecPath), _logger, LogLevel.Information);
+                                LoggingUtils.Log(logFilePath, "[TASK PROCESSING] Skipping finished task: " + Path.GetFileName(tempTaskObjectPath), _logger, LogLevel.Information);
                                 continue;
                             }
                             try
                             {
-                                ClassLibrary.LoggingUtils.Log(logFilePath, "[TASK PROCESSING] Processing task from: " + Path.GetFileName(tempTaskObjecPath), _logger, LogLevel.Information);
+                                LoggingUtils.Log(logFilePath, "[TASK PROCESSING] Processing task from: " + Path.GetFileName(tempTaskObjectPath), _logger, LogLevel.Information);
 
                                 // The whole file is read as text and passed on unchanged. An
                                 // unreadable file or malformed content throws into the catch
                                 // below, and the next file is still processed.
-                                string messageText = File.ReadAllText(tempTaskObjecPath);
-                                await EvvaDor.WindowsFlow.ClassLibrary.Utils.ProcessMessage(_logger, messageText);
+                                string messageText = File.ReadAllText(tempTaskObjectPath);
+                                await Utils.ProcessMessage(_logger, messageText);
 
-                                ClassLibrary.LoggingUtils.Log(logFilePath, "[TASK PROCESSING] Completed processing: " + Path.GetFileName(tempTaskObjecPath), _logger, LogLevel.Information);
+                                LoggingUtils.Log(logFilePath, "[TASK PROCESSING] Completed processing: " + Path.GetFileName(tempTaskObjectPath), _logger, LogLevel.Information);
                             }
                             catch (Exception ex) when (ex is not OperationCanceledException)
                             {
                                 // One poison/unexpected task must never abort the whole
                                 // polling batch.
-                                ClassLibrary.LoggingUtils.Log(logFilePath, $"[TASK PROCESSING] Could not process {Path.GetFileName(tempTaskObjecPath)}: {ex.GetType().Name}: {ex.Message}", _logger, LogLevel.Error);
+                                LoggingUtils.Log(logFilePath, $"[TASK PROCESSING] Could not process {Path.GetFileName(tempTaskObjectPath)}: {ex.GetType().Name}: {ex.Message}", _logger, LogLevel.Error);
                             }
                         }
                     }
@@ -329,14 +327,14 @@ namespace EvvaDor.WindowsFlow.Service
             {
                 // Cancellation is the normal stop path, so it is logged and ExecuteAsync returns
                 // without exiting the process.
-                ClassLibrary.LoggingUtils.Log(Path.Combine(AppContext.BaseDirectory, "EvvaDor_ServiceLog.txt"), "OperationCanceledException", _logger, LogLevel.Error);
+                LoggingUtils.Log(Path.Combine(AppContext.BaseDirectory, "EvvaDor_ServiceLog.txt"), "OperationCanceledException", _logger, LogLevel.Error);
             }
             catch (Exception ex)
             {
                 // Any failure other than cancellation, in setup or in the loop, ends the whole
                 // process with exit code 1 instead of letting ExecuteAsync fault. Restarting is
                 // left to the service recovery policy.
-                ClassLibrary.LoggingUtils.Log(Path.Combine(AppContext.BaseDirectory, "EvvaDor_ServiceLog.txt"), ex.Message, _logger, LogLevel.Error);
+                LoggingUtils.Log(Path.Combine(AppContext.BaseDirectory, "EvvaDor_ServiceLog.txt"), ex.Message, _logger, LogLevel.Error);
                 // Terminates this process; the service recovery policy restarts it.
                 Environment.Exit(1);
             }
@@ -349,7 +347,7 @@ namespace EvvaDor.WindowsFlow.Service
         {
             if (!settings.HeartbeatEnabled)
             {
-                ClassLibrary.LoggingUtils.Log(logFilePath, "8. OPERATOR TELEMETRY: disabled ('heartbeatEnabled': false)", _logger, LogLevel.Information);
+                LoggingUtils.Log(logFilePath, "8. OPERATOR TELEMETRY: disabled ('heartbeatEnabled': false)", _logger, LogLevel.Information);
                 return null;
             }
             // Telemetry needs the broker object. This guard returns null without logging when the
@@ -362,10 +360,10 @@ namespace EvvaDor.WindowsFlow.Service
             // A missing, zero or negative interval falls back to 20 s. For example, 0 gives 20 s
             // and 45 gives 45 s.
             int intervalSeconds = settings.HeartbeatIntervalSeconds > 0 ? settings.HeartbeatIntervalSeconds : 20;
-            var publisher = new EvvaDor.WindowsFlow.ClassLibrary.Telemetry.HeartbeatPublisher(_rabbitMQ, settings, _logger);
+            var publisher = new HeartbeatPublisher(_rabbitMQ, settings, _logger);
             _heartbeatPublisher = publisher;
 
-            ClassLibrary.LoggingUtils.Log(logFilePath,
+            LoggingUtils.Log(logFilePath,
                 $"8. OPERATOR TELEMETRY: publishing every {intervalSeconds}s as '{publisher.Identity.OperatorId}' " +
                 $"(capacity {publisher.Identity.Capacity}, realm {publisher.Identity.RealmName})", _logger, LogLevel.Information);
 
@@ -396,30 +394,30 @@ namespace EvvaDor.WindowsFlow.Service
         {
             string logFilePath = Path.Combine(AppContext.BaseDirectory, "EvvaDor_ServiceLog.txt");
             _logger.LogInformation("Background Service is stopping.");
-            ClassLibrary.LoggingUtils.Log(logFilePath, "[SHUTDOWN] Background Service is stopping...", _logger, LogLevel.Information);
+            LoggingUtils.Log(logFilePath, "[SHUTDOWN] Background Service is stopping...", _logger, LogLevel.Information);
             // base.StopAsync cancels stoppingToken and waits for ExecuteAsync to finish or for the
             // host's shutdown token, so the "stopped" line is written after the work loop has
             // ended.
             await base.StopAsync(cancellationToken);
-            ClassLibrary.LoggingUtils.Log(logFilePath, "[SHUTDOWN] Service stopped successfully", _logger, LogLevel.Information);
+            LoggingUtils.Log(logFilePath, "[SHUTDOWN] Service stopped successfully", _logger, LogLevel.Information);
         }
 
         public override void Dispose()
         {
             string logFilePath = Path.Combine(AppContext.BaseDirectory, "EvvaDor_ServiceLog.txt");
             _logger.LogInformation("Background Service is disposing.");
-            ClassLibrary.LoggingUtils.Log(logFilePath, "[SHUTDOWN] Background Service is disposing resources...", _logger, LogLevel.Information);
+            LoggingUtils.Log(logFilePath, "[SHUTDOWN] Background Service is disposing resources...", _logger, LogLevel.Information);
             if (_rabbitMQ != null)
             {
-                ClassLibrary.LoggingUtils.Log(logFilePath, "[SHUTDOWN] Cleaning up RabbitMQ connection...", _logger, LogLevel.Information);
+                LoggingUtils.Log(logFilePath, "[SHUTDOWN] Cleaning up RabbitMQ connection...", _logger, LogLevel.Information);
                 // Dispose is synchronous, so the async cleanup is run on the thread pool and
                 // blocked on. Running it through Task.Run keeps it off any captured
                 // synchronization context.
                 Task.Run(_rabbitMQ.CleanUp).Wait();
-                ClassLibrary.LoggingUtils.Log(logFilePath, "[SHUTDOWN] RabbitMQ cleanup completed", _logger, LogLevel.Information);
+                LoggingUtils.Log(logFilePath, "[SHUTDOWN] RabbitMQ cleanup completed", _logger, LogLevel.Information);
             }
             base.Dispose();
-            ClassLibrary.LoggingUtils.Log(logFilePath, "[SHUTDOWN] Service disposed successfully", _logger, LogLevel.Information);
+            LoggingUtils.Log(logFilePath, "[SHUTDOWN] Service disposed successfully", _logger, LogLevel.Information);
         }
     }
 }
