@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using EvvaDor.WindowsFlow.ClassLibrary;
 using EvvaDor.WindowsFlow.ClassLibrary.Processes;
+using Microsoft.Extensions.Logging;
 
 /// <summary>
 /// Entry point run in the user's session: logs start-up to an emergency file in the robot folder
@@ -42,7 +43,7 @@ internal class Program
         string crashLog = @"C:\EvvaDorWindowsflowData\UserProcessRunner_CRASH.txt";
         
         // Emergency log inside the robot folder
-        string emergencyLog = System.IO.Path.Combine(robotPath, "UserProcessRunner_Emergency.txt");
+        string emergencyLog = Path.Combine(robotPath, "UserProcessRunner_Emergency.txt");
         
         // If the first writes to the robot folder fail, the fixed crash log is the only place left
         // to record why.
@@ -69,7 +70,7 @@ internal class Program
         }
 
         // Only created after the emergency log write has succeeded.
-        string robotLogPath = System.IO.Path.Combine(robotPath, "EvvaDor_UserProcessRunnerLog.txt");
+        string robotLogPath = Path.Combine(robotPath, "EvvaDor_UserProcessRunnerLog.txt");
         
         try
         {
@@ -91,60 +92,60 @@ internal class Program
             
             ExecutionLog.AppendAndMirror(emergencyLog, $"Robot log file created successfully!\n");
 
-            ProcessManager pm = new ProcessManager();
+            ProcessManager processManager = new ProcessManager();
 
             // ---- ScreenRecorder ----
             try
             {
                 LoggingUtils.Log(robotLogPath, "[SCREEN RECORDER] Starting ScreenRecorder...");
                 
-                string screenExeLog = System.IO.Path.Combine(AppContext.BaseDirectory, "EvvaDor.WindowsFlow.ScreenRecorder.exe");
+                string screenRecorderPath = Path.Combine(AppContext.BaseDirectory, "EvvaDor.WindowsFlow.ScreenRecorder.exe");
                 // The robot path, process id and login are quoted because they may contain spaces.
                 // Height comes before width here, matching the order received.
                 string screenArgs = $"\"{robotPath}\" \"{processId}\" {height} {width} \"{login}\"";
 
-                LoggingUtils.Log(robotLogPath, $"[SCREEN RECORDER] Path: {screenExeLog}");
+                LoggingUtils.Log(robotLogPath, $"[SCREEN RECORDER] Path: {screenRecorderPath}");
                 LoggingUtils.Log(robotLogPath, $"[SCREEN RECORDER] Args: {screenArgs}");
 
                 // The executable is resolved next to this program, not the working directory, so
                 // it must be deployed alongside it.
-                Process screenProc = pm.StartCommandWindow(screenExeLog, screenArgs, true);
+                Process screenProc = processManager.StartCommandWindow(screenRecorderPath, screenArgs, true);
                 LoggingUtils.Log(robotLogPath, $"[SCREEN RECORDER] Started with PID: {screenProc.Id}");
                 ExecutionLog.AppendAndMirror(emergencyLog, $"ScreenRecorder started with PID: {screenProc.Id}\n");
             }
             catch (Exception ex)
             {
-                LoggingUtils.Log(robotLogPath, $"[SCREEN RECORDER] ERROR: {ex.Message}", null, Microsoft.Extensions.Logging.LogLevel.Error);
-                LoggingUtils.Log(robotLogPath, $"[SCREEN RECORDER] Stack trace: {ex.StackTrace}", null, Microsoft.Extensions.Logging.LogLevel.Error);
+                LoggingUtils.Log(robotLogPath, $"[SCREEN RECORDER] ERROR: {ex.Message}", null, LogLevel.Error);
+                LoggingUtils.Log(robotLogPath, $"[SCREEN RECORDER] Stack trace: {ex.StackTrace}", null, LogLevel.Error);
                 ExecutionLog.AppendAndMirror(emergencyLog, $"ERROR starting ScreenRecorder: {ex.Message}\n");
                 // The wrapper adds the argument count and process id to the message; the original
                 // exception stays available as the inner exception, which the outer handler logs.
-                throw new System.Exception($"args.Length:{cmdArgs.Length} ,ProcessId: {processId}",ex);
+                throw new Exception($"args.Length:{cmdArgs.Length} ,ProcessId: {processId}",ex);
             }
 
             // ---- RobotRunner ----
             LoggingUtils.Log(robotLogPath, "[ROBOT RUNNER] Starting RobotRunner...");
             
-            string runnerExeLog = System.IO.Path.Combine(AppContext.BaseDirectory, "EvvaDor.WindowsFlow.RobotRunner.exe");
+            string robotRunnerPath = Path.Combine(AppContext.BaseDirectory, "EvvaDor.WindowsFlow.RobotRunner.exe");
             // The runner receives no screen size, only path, process id and login.
             string runnerArgs = $"\"{robotPath}\" \"{processId}\" \"{login}\"";
 
-            LoggingUtils.Log(robotLogPath, $"[ROBOT RUNNER] Path: {runnerExeLog}");
+            LoggingUtils.Log(robotLogPath, $"[ROBOT RUNNER] Path: {robotRunnerPath}");
             LoggingUtils.Log(robotLogPath, $"[ROBOT RUNNER] Args: {runnerArgs}");
 
             try
             {
                 // Reached only when the screen recorder started, since a recorder failure throws
                 // before this point.
-                Process robotProc = pm.StartCommandWindow(runnerExeLog, runnerArgs, true);
+                Process robotProc = processManager.StartCommandWindow(robotRunnerPath, runnerArgs, true);
                 LoggingUtils.Log(robotLogPath, $"[ROBOT RUNNER] Started with PID: {robotProc.Id}");
                 LoggingUtils.Log(robotLogPath, $"[ROBOT RUNNER] RobotRunner is now executing. Check logs.txt for robot execution details.");
                 ExecutionLog.AppendAndMirror(emergencyLog, $"RobotRunner started with PID: {robotProc.Id}\n");
             }
             catch (Exception ex)
             {
-                LoggingUtils.Log(robotLogPath, $"[ROBOT RUNNER] ERROR: {ex.Message}", null, Microsoft.Extensions.Logging.LogLevel.Error);
-                LoggingUtils.Log(robotLogPath, $"[ROBOT RUNNER] Stack trace: {ex.StackTrace}", null, Microsoft.Extensions.Logging.LogLevel.Error);
+                LoggingUtils.Log(robotLogPath, $"[ROBOT RUNNER] ERROR: {ex.Message}", null, LogLevel.Error);
+                LoggingUtils.Log(robotLogPath, $"[ROBOT RUNNER] Stack trace: {ex.StackTrace}", null, LogLevel.Error);
                 ExecutionLog.AppendAndMirror(emergencyLog, $"ERROR starting RobotRunner: {ex.Message}\n");
                 throw;
             }
