@@ -195,7 +195,7 @@ class Program
         // kept. The task is then treated as not started.
         LoadInitialProcessProgressOrCreateNew();
 
-        // Guard 1: Check if already started - only prevent if already Processing
+        // Guard 1: Check if already started - only prevent if already Started
         if (processProgress.OverallStatus.State == EvvaDorTaskState.Started)
         {
             LoggingUtils.Log(robotPath + "\\EvvaDor_RobotRunnerLog.txt",
@@ -242,8 +242,8 @@ class Program
             {
                 string stage = processProgress.CurrentStage != null ? ProcessStageConverter.ToWireName(processProgress.CurrentStage.Value) : "unknown";
                 Log($"[ABORT] {reason} (stage {stage})", LogLevel.Error);
-                EvvaDor.WindowsFlow.ClassLibrary.RunResultFile.TryWrite(robotPath, TaskObjectStatus.Failed, processProgress.CurrentStage, reason + " (stage " + stage + ")",
-                    "robot runner", EvvaDor.WindowsFlow.ClassLibrary.RunHistory.CurrentSessionId());
+                RunResultFile.TryWrite(robotPath, TaskObjectStatus.Failed, processProgress.CurrentStage, reason + " (stage " + stage + ")",
+                    "robot runner", RunHistory.CurrentSessionId());
             }
             catch { /* nothing left to record */ }
         }
@@ -369,9 +369,6 @@ class Program
             Log("[STEP 3] Skipped RabbitMQ status send (debug mode)");
         }
 
-        // The status is serialized after sending. The result is discarded here.
-        Utils.SerializeToJson(taskObjectStatusToSend);
-
         Log("=============================================================");
         Log("[STEP 4] Starting robot execution phases (Init, Env, Run)");
         Log("=============================================================");
@@ -382,7 +379,7 @@ class Program
         Log($"[PREFLIGHT] evvador-cli available: {cliAvailable}", cliAvailable ? LogLevel.Information : LogLevel.Error);
 
         // Execute evvador-cli phases synchronously (Init, Env, Run)
-        var failureDescription = (string?)null;
+        string? failureDescription = null;
         EvvaDorTaskState state;
         if (!cliAvailable)
         {
@@ -401,9 +398,8 @@ class Program
 
         DecorateTaskObjectResult(taskObjectStatusToSend, state, failureDescription);
         // Record the run outcome in the result file
-        EvvaDor.WindowsFlow.ClassLibrary.RunResultFile.TryWrite(robotPath, taskObjectStatusToSend.Status, taskObjectStatusToSend.Stage, taskObjectStatusToSend.Description,
-            "robot runner", EvvaDor.WindowsFlow.ClassLibrary.RunHistory.CurrentSessionId());
-        Utils.SerializeToJson(taskObjectStatusToSend);
+        RunResultFile.TryWrite(robotPath, taskObjectStatusToSend.Status, taskObjectStatusToSend.Stage, taskObjectStatusToSend.Description,
+            "robot runner", RunHistory.CurrentSessionId());
 
         Log("[STEP 5] Sending final task status to RabbitMQ");
         if (!installationSettings.DebugDisableRabbitMQ && statusPublisher != null)
@@ -427,7 +423,7 @@ class Program
 
         Log($"[STEP 6] Updating overall status to: {state}");
         // The overall status is persisted only after the final broker send. Until then the status
-        // file may still read Processing on success.
+        // file may still read Started on success.
         UpdateEvvaDorTaskStatus(processProgress.OverallStatus, state, 0);
 
         // Cleanup and upload artifacts
@@ -558,7 +554,7 @@ class Program
                 return processProgress.EvvaDorInitStatus.ReturnCode;
             }
 
-            // Only NotStarted actually runs the CLI. The phase is marked Processing and saved
+            // Only None actually runs the CLI. The phase is marked Started and saved
             // before the CLI starts, so a crash mid-phase leaves that state behind in the status
             // file.
             if (processProgress.EvvaDorInitStatus.State == EvvaDorTaskState.None)
@@ -760,8 +756,8 @@ class Program
                         // The cache root is taken as the parent folder of the prefix. The trailing
                         // backslash is trimmed first, because otherwise GetDirectoryName would
                         // return the prefix folder itself.
-                        string? moved = new EnvironmentCache(Path.GetDirectoryName(envPrefix.TrimEnd('\\'))).CheckUnchangedAfterRun(sharedEnv[1].Trim(), robotPath + "\\EvvaDor_RunLog.txt");
-                        if (moved != null) Log($"[PHASE 3] WARNING: the robot changed the shared environment ({moved}); the cache entry was withdrawn", LogLevel.Warning);
+                        string? change = new EnvironmentCache(Path.GetDirectoryName(envPrefix.TrimEnd('\\'))).CheckUnchangedAfterRun(sharedEnv[1].Trim(), robotPath + "\\EvvaDor_RunLog.txt");
+                        if (change != null) Log($"[PHASE 3] WARNING: the robot changed the shared environment ({change}); the cache entry was withdrawn", LogLevel.Warning);
                     }
                     catch (Exception ex) { Log($"[PHASE 3] Could not check the shared environment after the run: {ex.Message}", LogLevel.Warning); }
                 }
@@ -804,10 +800,10 @@ class Program
             // A return code of -1001 means the CLI timed out - report which stage ran out and why
             int?[] codes = { processProgress.EvvaDorInitStatus?.ReturnCode, processProgress.EvvaDorEnvStatus?.ReturnCode, processProgress.EvvaDorRunStatus?.ReturnCode };
             // Precedence is timeout (-1001), then start failure (-1002), then an explicit
-            // description, then TaskFinishedWithError. A timeout code in any phase wins even when
+            // description, then Failed. A timeout code in any phase wins even when
             // a description was passed, and the description then only replaces the generated
             // timeout text.
-            if (Array.Exists(codes, code => code == -1001))
+            if (Array.Exists(codes, code => code == ProcessManager.TimeoutExitCode))
             {
                 var timedOutStage = FirstTimedOutStage();
                 taskObjectResult.Status = TaskObjectStatus.Timeout;
@@ -815,7 +811,7 @@ class Program
                 taskObjectResult.Description = description ?? TimeoutDescription(timedOutStage);
                 return;
             }
-            if (Array.Exists(codes, code => code == -1002))
+            if (Array.Exists(codes, code => code == ProcessManager.ExecutableMissingExitCode))
             {
                 taskObjectResult.Status = TaskObjectStatus.Failed;
                 taskObjectResult.Description = description ?? "evvador-cli.exe could not be started";
@@ -835,23 +831,23 @@ class Program
         // hold -1001 in a single pass.
         ProcessStage? FirstTimedOutStage()
         {
-            if (processProgress.EvvaDorInitStatus?.ReturnCode == -1001) return ProcessStage.PreparingRuntime;
-            if (processProgress.EvvaDorEnvStatus?.ReturnCode == -1001) return ProcessStage.EnvSetup;
-            if (processProgress.EvvaDorRunStatus?.ReturnCode == -1001) return ProcessStage.RobotRunning;
+            if (processProgress.EvvaDorInitStatus?.ReturnCode == ProcessManager.TimeoutExitCode) return ProcessStage.PreparingRuntime;
+            if (processProgress.EvvaDorEnvStatus?.ReturnCode == ProcessManager.TimeoutExitCode) return ProcessStage.EnvSetup;
+            if (processProgress.EvvaDorRunStatus?.ReturnCode == ProcessManager.TimeoutExitCode) return ProcessStage.RobotRunning;
             return null;
         }
 
         // A platform override takes precedence over the local setting in the wording. With an
-        // override of 600 for Running the text reads "stage <wire name> exceeded the 600s limit
+        // override of 600 for RobotRunning the text reads "stage <wire name> exceeded the 600s limit
         // set by the platform and was killed". Without one it quotes EvvaDorCliTimeoutMinutes
         // from the installation settings.
         string TimeoutDescription(ProcessStage? stage)
         {
             if (stage == null) return "evvador-cli exceeded its time limit and was killed";
-            var override_ = FallbackSecondsFor(stage.Value);
+            var platformSeconds = FallbackSecondsFor(stage.Value);
             string name = ProcessStageConverter.ToWireName(stage.Value);
-            return override_ != null
-                ? $"stage {name} exceeded the {override_.Value}s limit set by the platform and was killed"
+            return platformSeconds != null
+                ? $"stage {name} exceeded the {platformSeconds.Value}s limit set by the platform and was killed"
                 : $"stage {name} exceeded the local {installationSettings.EvvaDorCliTimeoutMinutes} minute limit and was killed";
         }
 
