@@ -478,9 +478,9 @@ public sealed class AttendedPanel : UserControl
         var text = new System.Text.StringBuilder();
         var logs = new[]
         {
-            "EvvaDor_InitLog.txt",
-            "EvvaDor_EnvLog.txt",
-            "EvvaDor_RunLog.txt",
+            AttendedRunner.InitLogName,
+            AttendedRunner.EnvLogName,
+            AttendedRunner.RunLogName,
         };
         foreach (var name in logs)
         {

@@ -141,7 +141,7 @@ public sealed class AttendedRunner
         // A changed manifest over an existing conda environment (conda-meta present) triggers a
         // full wipe, because the old packages would otherwise stay in place.
         if (!envUpToDate
-            && System.IO.Directory.Exists(Path.Combine(WorkDirectory, "conda-meta")))
+            && Directory.Exists(Path.Combine(WorkDirectory, "conda-meta")))
         {
             _status("Zależności automatyzacji się zmieniły - usuwanie starego środowiska...");
             try
@@ -169,7 +169,7 @@ public sealed class AttendedRunner
             cli.ExtraEnvironment["USERPROFILE"] = ToolsHome;
         }
         if (!File.Exists(cli.EvvaDorPath))
-            return new AttendedResult(false, AttendedPhase.Prepare, -1002, WorkDirectory,
+            return new AttendedResult(false, AttendedPhase.Prepare, ProcessManager.ExecutableMissingExitCode, WorkDirectory,
                 $"Brak {cli.EvvaDorPath}.");
 
         var markerPath = Path.Combine(ToolsHome, InitDoneFile);
@@ -351,8 +351,8 @@ public sealed class AttendedRunner
         // code is shown as it is.
         var why = exitCode switch
         {
-            -1002 => "brak evvador-cli.exe",
-            -1001 => "przekroczono limit czasu",
+            ProcessManager.ExecutableMissingExitCode => "brak evvador-cli.exe",
+            ProcessManager.TimeoutExitCode => "przekroczono limit czasu",
             _ => $"kod {exitCode}"
         };
         return new AttendedResult(false, phase, exitCode, WorkDirectory, $"{what}: błąd ({why}). Szczegóły w logu.");

@@ -174,7 +174,7 @@ public sealed class EvvadorLoginDialog : Form
             string login = _login.Text;
             string secret = _secret.Text;
             // A blank or whitespace-only realm falls back to "evvador".
-            string realm = _realm.Text.Trim().Length > 0 ? _realm.Text.Trim() : "evvador";
+            string realm = _realm.Text.Trim().Length > 0 ? _realm.Text.Trim() : EvvadorClient.DefaultRealm;
             if (browser)
             {
                 _error.ForeColor = Theme.Muted;

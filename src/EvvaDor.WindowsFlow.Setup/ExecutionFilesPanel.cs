@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Runtime.InteropServices;
@@ -303,8 +304,8 @@ public sealed class ExecutionFilesPanel : UserControl
         {
             return path[prefix.Length..];
         }
-        var short_ = $"{record.ExecutionId}/";
-        return path.StartsWith(short_, StringComparison.OrdinalIgnoreCase) ? path[short_.Length..] : path;
+        var executionPrefix = $"{record.ExecutionId}/";
+        return path.StartsWith(executionPrefix, StringComparison.OrdinalIgnoreCase) ? path[executionPrefix.Length..] : path;
     }
 
     private List<EvvadorOutputFile> SelectedFiles() =>
@@ -457,7 +458,7 @@ public sealed class ExecutionFilesPanel : UserControl
             {
                 return;
             }
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("notepad.exe")
+            Process.Start(new ProcessStartInfo("notepad.exe")
             {
                 ArgumentList = { path },
                 UseShellExecute = false
@@ -469,7 +470,7 @@ public sealed class ExecutionFilesPanel : UserControl
     {
         try
         {
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(path) { UseShellExecute = true });
+            Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
         }
         catch (Win32Exception)
         {
@@ -503,7 +504,7 @@ public sealed class ExecutionFilesPanel : UserControl
         if (result < 0 && result != unchecked((int)0x800704C7)) // not "canceled by the user"
         {
             // Fall back to the shell's own "Open with" entry point.
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("rundll32.exe", "shell32.dll,OpenAs_RunDLL " + path)
+            Process.Start(new ProcessStartInfo("rundll32.exe", "shell32.dll,OpenAs_RunDLL " + path)
             {
                 UseShellExecute = false
             });
@@ -531,7 +532,7 @@ public sealed class ExecutionFilesPanel : UserControl
         var paths = await DownloadAsync(files, root, quiet: false);
         if (paths is { Count: > 0 })
         {
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("explorer.exe", "/select,\"" + paths[0] + "\"") { UseShellExecute = true });
+            Process.Start(new ProcessStartInfo("explorer.exe", "/select,\"" + paths[0] + "\"") { UseShellExecute = true });
         }
     }
 

@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.Text;
+using System.Text.RegularExpressions;
 
 namespace EvvaDor.WindowsFlow.Setup;
 
@@ -33,19 +35,19 @@ public static class JavaSetup
     /// <summary>Zainstalowane Javy z <c>C:\Program Files\Java</c>, najpierw z mostem dostępności i najnowsze.</summary>
     public static List<JavaInstall> FindInstalls()
     {
-        string roots = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Java");
-        if (!Directory.Exists(roots))
+        string javaRoot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Java");
+        if (!Directory.Exists(javaRoot))
         {
             // With no Java folder, the result is an empty list rather than an exception.
             return new List<JavaInstall>();
         }
 
-        return Directory.GetDirectories(roots)
+        return Directory.GetDirectories(javaRoot)
             .Where(dir => File.Exists(Path.Combine(dir, "bin", "java.exe")))
             .Select(dir => new JavaInstall(dir, File.Exists(Path.Combine(dir, AccessBridgeDll))))
             .OrderByDescending(java => java.HasAccessBridge)
             // Numbers compare by value (update 111 is newer than update 91).
-            .ThenByDescending(java => System.Text.RegularExpressions.Regex.Replace(java.Name, @"\d+", number => number.Value.PadLeft(10, '0')), StringComparer.OrdinalIgnoreCase)
+            .ThenByDescending(java => Regex.Replace(java.Name, @"\d+", number => number.Value.PadLeft(10, '0')), StringComparer.OrdinalIgnoreCase)
             .ToList();
     }
 
@@ -93,7 +95,7 @@ public static class JavaSetup
         lines.Add("# Evvador Agent: Java Access Bridge dla automatyzacji Oracle EBS");
         lines.Add(AccessBridgeLine);
         // UTF-8 without a BOM, so the first line keeps no hidden bytes in front of its key.
-        File.WriteAllLines(file, lines, new System.Text.UTF8Encoding(false));
+        File.WriteAllLines(file, lines, new UTF8Encoding(false));
     }
 
     // --------------------------------------------------------- exception.sites ---
@@ -158,7 +160,7 @@ public static class JavaSetup
             .Where(s => s.Length > 0)
             .Distinct(StringComparer.OrdinalIgnoreCase);
         // Written last, after both property files point Java at this path.
-        File.WriteAllLines(ExceptionSitesPath, clean, new System.Text.UTF8Encoding(false));
+        File.WriteAllLines(ExceptionSitesPath, clean, new UTF8Encoding(false));
     }
 
     /// <summary>
@@ -217,6 +219,6 @@ public static class JavaSetup
 
         // ASCII encoding writes any character outside ASCII as '?', so these files hold only
         // ASCII.
-        File.WriteAllLines(file, lines, System.Text.Encoding.ASCII);
+        File.WriteAllLines(file, lines, Encoding.ASCII);
     }
 }

@@ -7,7 +7,7 @@ namespace EvvaDor.WindowsFlow.Setup;
 ///   --first-run                   settings and tools inspection, then the main window
 ///   --tray                        only the icon next to the clock
 ///   --import <file>               merge key/value pairs of another Settings.json and exit
-///   --run <folder>                attended automaton run in the console
+///   --run <folder>                attended automation run in the console
 ///   --run <folder> --rebuild-env  same, but the environment is installed again even though it is already there</summary>
 internal static class Program
 {
@@ -66,7 +66,7 @@ internal static class Program
         return 0;
     }
 
-    /// <summary>Runs the automaton in the given folder in this console, printing its status and where the logs are.</summary>
+    /// <summary>Runs the automation in the given folder in this console, printing its status and where the logs are.</summary>
     private static int RunAttended(string robotFolder, bool rebuildEnvironment)
     {
         // -1 attaches to the parent process's console, so the output reaches the shell that
