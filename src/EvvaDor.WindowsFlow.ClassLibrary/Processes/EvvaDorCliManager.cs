@@ -1,3 +1,5 @@
+using Microsoft.Extensions.Logging;
+
 namespace EvvaDor.WindowsFlow.ClassLibrary.Processes;
 
 /// <summary>
@@ -78,7 +80,7 @@ public class EvvaDorCliManager
         }
 
         LoggingUtils.Log(logPath, $"evvador-cli.exe is missing on the agent machine: {EvvaDorPath} does not exist. Reinstall the agent or copy evvador-cli.exe into {Path.GetDirectoryName(EvvaDorPath)}.",
-            null, Microsoft.Extensions.Logging.LogLevel.Error);
+            null, LogLevel.Error);
         return false;
     }
 

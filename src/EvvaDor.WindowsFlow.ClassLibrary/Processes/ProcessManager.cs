@@ -513,7 +513,7 @@ public class ProcessManager
     /// </summary>
     public Process StartCommand(string command, string arguments = "")
     {
-        var process = Process.Start(new ProcessStartInfo
+        return Process.Start(new ProcessStartInfo
         {
             FileName = command,
             Arguments = arguments,
@@ -521,13 +521,11 @@ public class ProcessManager
             UseShellExecute = false, // Set to true if you want to use a separate command window for the process
             CreateNoWindow = true
         });
-
-        return process;
     }
 
     public Process StartCommandWindow(string command, string arguments = "", bool hidden = false)
     {
-        var process = Process.Start(new ProcessStartInfo
+        return Process.Start(new ProcessStartInfo
         {
             FileName = command,
             Arguments = arguments,
@@ -535,7 +533,6 @@ public class ProcessManager
             CreateNoWindow = hidden,
             WindowStyle = hidden ? ProcessWindowStyle.Hidden : ProcessWindowStyle.Normal
         });
-        return process;
     }
 
     /// <summary>
