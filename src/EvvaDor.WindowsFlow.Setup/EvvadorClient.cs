@@ -536,7 +536,7 @@ public sealed class EvvadorClient
             .Select(f => new EvvadorOutputFile(
                 Str(f, "path"),
                 Str(f, "name") is { Length: > 0 } name ? name : Path.GetFileName(Str(f, "path").Replace('/', '\\')),
-                long.TryParse(Str(f, "size"), out var size) ? size : (long?)null))
+                long.TryParse(Str(f, "size"), out var size) ? size : null))
             .Where(f => f.Path.Length > 0)
             .OrderBy(f => f.Path, StringComparer.OrdinalIgnoreCase)
             .ToList();
