@@ -97,7 +97,7 @@ public sealed class RunRecord
         get
         {
             // The array order sets the precedence between the files.
-            foreach (var name in new[] { "execution.log", "logs.txt", "EvvaDor_ProcessTaskLog.txt" })
+            foreach (var name in new[] { ExecutionLog.FileName, "logs.txt", "EvvaDor_ProcessTaskLog.txt" })
             {
                 var candidate = Path.Combine(Folder, name);
                 if (File.Exists(candidate))
@@ -242,7 +242,7 @@ public static class RunHistory
 
     private static DateTimeOffset ReadStart(string folder)
     {
-        var marker = Path.Combine(folder, "accepted.marker");
+        var marker = Utils.AcceptedMarkerPath(folder);
         // The marker is parsed with the invariant culture. Without a valid one, the folder's
         // creation time in local time is used.
         if (File.Exists(marker) && DateTimeOffset.TryParse(
@@ -368,7 +368,7 @@ public static class RunHistory
         return file.EndsWith("Log.txt", StringComparison.OrdinalIgnoreCase)
                || file.Equals("logs.txt", StringComparison.OrdinalIgnoreCase)
                || extension == ".log"
-               || file.Equals("result.json", StringComparison.OrdinalIgnoreCase)
+               || file.Equals(RunResultFile.FileName, StringComparison.OrdinalIgnoreCase)
                || file.Equals("process.json", StringComparison.OrdinalIgnoreCase)
                || file.StartsWith("status_", StringComparison.OrdinalIgnoreCase)
                || file.Equals("env_prefix.txt", StringComparison.OrdinalIgnoreCase)

@@ -617,8 +617,8 @@ class Program
 
             if (processProgress.EvvaDorEnvStatus.State == EvvaDorTaskState.None)
             {
-                var evvadorYamlPath = Path.Combine(robotPath, "evvador.yaml");
-                var condaYamlPath = Path.Combine(robotPath, "conda.yaml");
+                var evvadorYamlPath = Path.Combine(robotPath, EnvironmentSpec.ManifestFileName);
+                var condaYamlPath = Path.Combine(robotPath, EnvironmentSpec.LegacyCondaFileName);
 
                 Log("[PHASE 2] Robot directory: " + robotPath, LogLevel.Information);
                 Log($"[PHASE 2] Checking if evvador.yaml exists: {File.Exists(evvadorYamlPath)}", LogLevel.Information);
